@@ -8,6 +8,7 @@ using Torritix.DordeTor.Client.Logger;
 using System.Runtime.Versioning;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Utilities;
 using Torritix.DordeTor.Client.Diagnostics;
+using MigrationReportSummary = Torritix.DordeTor.Client.DomainModel.MigrationReportSummary;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
 {

@@ -6,7 +6,6 @@ using Torritix.DordeTor.Client.MessageRouter;
 using Torritix.DordeTor.Client.MessageRouter.Handler;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Interfaces;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Utilities;
-using Torritix.DordeTor.Client.Plugin.DataMigration.Validator;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,6 @@ using System.Linq;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DomainModel.DataMigration;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Utilities;
-using Torritix.DordeTor.Client.Plugin.DataMigration.Validator;
 using System.Runtime.Versioning;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Interfaces;
 using Torritix.DordeTor.Client.DataMigration.EnumUtilities;

@@ -1,7 +1,6 @@
 using System.Runtime.Versioning;
 using Torritix.DordeTor.Client.AgentContracts;
 using Torritix.DordeTor.Client.DomainModel;
-using Torritix.DordeTor.Client.FlowManager.Interfaces;
 using Torritix.DordeTor.Client.Logger;
 using Torritix.DordeTor.Client.MessageRouter;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Interfaces;
