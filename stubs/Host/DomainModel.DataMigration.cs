@@ -42,9 +42,6 @@ namespace Torritix.DordeTor.Client.DomainModel.DataMigration
     {
         public CheckResult OS { get; set; }
         public CheckResult Locale { get; set; }
-        public CheckResult Disk { get; set; }
-        public CheckResult Device { get; set; }
-        public CheckResult CloseApplication { get; set; }
         public CheckResult Firewall { get; set; }
         public CheckResult Battery { get; set; }
         public NetworkResult Network { get; set; }

@@ -277,7 +277,7 @@ namespace Torritix.DordeTor.Client.DomainModel
     public enum ECdmErrorCategory
     {
         undefined, unspecified, Success, Warning, Error, Stopped,
-        OS, Language, Network, Firewall, Battery, PowerBattery, Disk, Device, CloseApplication, Applications, ApplicationsList,
+        OS, Language, Locale, Network, Firewall, Battery, PowerBattery, Applications, ApplicationsList,
         ClosingApplications, PrecheckClosingApplications, CdmNotRecognizedWarranty, CompatibleClientStatus, WarrantyApiStatus,
         NetworkCategory, NetworkType, NetworkTrust, Wifi, NotFullyCharged, BatteryDrainOut,
         TryAgain, TryAgainBluetooth, ContinuetoMigrate, ContinuetoMigrateBluetooth,
