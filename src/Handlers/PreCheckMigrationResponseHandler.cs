@@ -153,14 +153,14 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             };
             int prechecklistPriority = 0;
             var precheckCDM = preCheckMigrationResponseCDM.PreCheckResultCDM;
-            // The order of this list sets the priority numbers: Disk 0, Network 1, up to Battery
+            // The order of this list sets the priority numbers: OS 0, Network 1, up to Battery
             // 5. The counter advances even for categories that have no errors.
             List<string> Errorlist = new()
             {
-                 ECdmErrorCategory.Disk.ToString(),
+                 ECdmErrorCategory.OS.ToString(),
                  ECdmErrorCategory.Network.ToString(),
-                 ECdmErrorCategory.Device.ToString(),
-                 ECdmErrorCategory.CloseApplication.ToString(),
+                 ECdmErrorCategory.Locale.ToString(),
+                 ECdmErrorCategory.Applications.ToString(),
                  ECdmErrorCategory.Firewall.ToString(),
                  ECdmErrorCategory.Battery.ToString()
             };
@@ -170,9 +170,9 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 bool apccheckErrors = DataMigrationUtilities.CheckErrors<PreCheckResult>(precheckCDM, $"{Errorlist[i]}", preCheckDetails, prechecklistPriority++);
                 if (!apccheckErrors)
                 {
-                    // Applications are copied only when the CloseApplication check reports no
-                    // errors. Precheck Applications must then be non-null.
-                    if (Errorlist[i] == ECdmErrorCategory.CloseApplication.ToString())
+                    // Applications are copied only when the Applications check reports errors.
+                    // Precheck Applications must then be non-null.
+                    if (Errorlist[i] == ECdmErrorCategory.Applications.ToString())
                     {
                         preCheckDetails.ApplicationsList = precheckCDM.Applications.ApplicationsList;
                     }
