@@ -534,7 +534,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
             }
             var allowedMsg = new List<ERequestType>
             {
-                ERequestType.FireWall
+                ERequestType.FireWall,
+                ERequestType.PrecheckMigrationResponse
             };
             DataMigrationHelper.MigrationInProgress.Add(requestArgs, allowedMsg);
             var data = new BaseCommand()
@@ -552,13 +553,16 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
         /// <returns></returns>
         public Task InitiateTrustNetworkAsync(RequestDetails requestArgs)
         {
-            // Unlike the firewall step, there is no null check here. When no precheck entry is
-            // left, Remove is handed a null key, and Dictionary.Remove throws on null.
-            DataMigrationHelper.MigrationInProgress.Remove(DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.PrecheckMigrationResponse)).Key);
+            // Drops the pending precheck entry, with the same null-key guard as the firewall step.
+            if (DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.PrecheckMigrationResponse)).Key != null)
+            {
+                DataMigrationHelper.MigrationInProgress.Remove(DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.PrecheckMigrationResponse)).Key);
+            }
 
             var allowedMsg = new List<ERequestType>
             {
-                ERequestType.NetworkTrust
+                ERequestType.NetworkTrust,
+                ERequestType.PrecheckMigrationResponse
             };
             DataMigrationHelper.MigrationInProgress.Add(requestArgs, allowedMsg);
             var data = new BaseCommand()
@@ -1038,12 +1042,11 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
             {
                 ERequestType.MigrationDetailedReportResponse
             };
-            // Same as the detailed report: a repeated request keeps its first entry. The message
-            // id comes from EApiMessageId rather than ECdmHandlerApi.
+            // Same as the detailed report: a repeated request keeps its first entry.
             DataMigrationHelper.MigrationInProgress.TryAdd(requestDetails, allowedMsg);
             BaseCommand request = new BaseCommand()
             {
-                MessageId = EApiMessageId.ViewDetailedReportExpand.ToString()
+                MessageId = ECdmHandlerApi.MigrationExpandDetailReportTree.ToString()
             };
             DataMigrationInfo.MigrationId = migrationID;
             DataMigrationInfo.Details = details;

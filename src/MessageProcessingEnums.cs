@@ -15,6 +15,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
         PreCheck,
         ViewSummary,
         AutoLaunch,
+        MigrationExpandDetailReportTree,
     }
 
     public enum ECdmMetaDataJson

@@ -51,7 +51,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             // The stage flag is set before the flow signal, so flow handlers see the stage as
             // complete.
-            DataMigrationInfo.CompatibilityStatusDetails.IsCompatabiltyStageCompleted = ECdmCompatibilityStatus.Yes;
+            DataMigrationInfo.CompatibilityStatusDetails.IsCompatabiltyStageCompleted = ECdmCompatibilityStatus.CheckCompatibilitySuccess;
             FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.UPDATED.ToString());
         }
     }

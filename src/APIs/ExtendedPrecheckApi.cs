@@ -58,8 +58,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
             {
                 // Either cast throws if the parameter holds a different type; the catch below logs
                 // it and nothing is sent.
-                string[] applicationLists = (string[])message.Parameters.Find(x => x.Key == ECdmRequestMessage.applicationLists.ToString()).Value;
-                List<MigrationReportSummary.UserSettings> userSettings = (List<MigrationReportSummary.UserSettings>)message.Parameters.Find(x => x.Key == ECdmMigrationDetails.userSettings.ToString()).Value;
+                string[] applicationLists = (string[])message.Parameters.Find(x => x.Key == ECdmRequestMessage.ApplicationList.ToString()).Value;
+                List<MigrationReportSummary.UserSettings> userSettings = (List<MigrationReportSummary.UserSettings>)message.Parameters.Find(x => x.Key == ECdmMigrationDetails.UserSettings.ToString()).Value;
                 // A non-empty list sends an explicit close request for those applications. A null
                 // or empty list falls back to the extended-precheck request, which carries the
                 // user settings instead.
@@ -143,7 +143,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         private void SendInstallApplicationMessagetoCDM(BaseCommand message)
         {
             List<MigrationReportSummary.UserSettings> userSettings;
-            userSettings = (List<MigrationReportSummary.UserSettings>)message.Parameters.Find(x => x.Key == ECdmMigrationDetails.userSettings.ToString()).Value;
+            userSettings = (List<MigrationReportSummary.UserSettings>)message.Parameters.Find(x => x.Key == ECdmMigrationDetails.UserSettings.ToString()).Value;
             // A null value keeps the settings previously stored in DataMigrationInfo.
             if (userSettings != null)
             {

@@ -135,7 +135,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
                 // The tracker is registered before sending, so a reply that arrives quickly finds
                 // it in place; if no reply comes within 300 time units, SendTimeoutMessageToUI
                 // runs.
-                MessageTracker.Register(EMessageTrackerkey.FolderPreCheckTrackerId, DataMigrationErrorsUtility.SendTimeoutMessageToUI, 300);
+                MessageTracker.Register(EMessageTrackerkey.Timeout, DataMigrationErrorsUtility.SendTimeoutMessageToUI, 300);
                 MessageRouter.SendMessageToExternalClient(baseModel);
             }
             catch (Exception ex)

@@ -9,6 +9,7 @@ using System;
 using DataMigrationHelper = Torritix.DordeTor.Client.Plugin.DataMigration.Utilities.DataMigrationHelper;
 using System.Runtime.Versioning;
 using Torritix.DordeTor.Client.DataMigration.EnumUtilities;
+using Torritix.DordeTor.Client.Utilities.Contracts;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
 {
@@ -17,7 +18,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
     /// message type gets a reply carrying the current job ID.
     /// </summary>
     [SupportedOSPlatform("windows")]
-    public class CDMJobStatusGetHandler(IMessageRouterManager messageRouter, IDataMigrationErrorsUtility dataMigrationErrorsUtility, IFlowManager flowManager) : BaseHandler(messageRouter)
+    public class CDMJobStatusGetHandler(IMessageRouterManager messageRouter, IDataMigrationErrorsUtility dataMigrationErrorsUtility, IFlowManager flowManager, IMessageTracker messageTracker) : BaseHandler(messageRouter)
     {
         private static readonly ILogger Logger = LogManager.GetLogger(typeof(CDMJobStatusGetHandler));
         public readonly IDataMigrationErrorsUtility DataMigrationErrorsUtility = dataMigrationErrorsUtility;
@@ -26,6 +27,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
         {
             if (message.MetaData.MessageType == EMessageType.NotificationMessage)
             {
+                // The job-status query has its answer, so its timeout no longer applies.
+                messageTracker.UnRegister(EMessageTrackerkey.CDMJobStatus);
                 string JobStatus = message.MessageHeader.Message.ContainsKey(ECdmRequestMessage.JobStatus.ToString()) ? message.MessageHeader.Message[ECdmRequestMessage.JobStatus.ToString()].ToString() : string.Empty;
 
                 // A failed status or a missing JobStatus is treated the same as a timeout.

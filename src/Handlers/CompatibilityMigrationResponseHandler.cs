@@ -160,10 +160,10 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 compatibilityStatusDetails.CompatibilityErrorList.Add(new CompatibilityErrorList()
                 {
                     NewPC = compatibilityMigrationResponseCDM.NewPC,
-                    ErrorCategory = ECdmErrorCategory.LocaleMismatch.ToString(),
+                    ErrorCategory = ECdmErrorCategory.ErrLocaleIncompat.ToString(),
                     ErrorType = EErrorType.SourceDestConflict,
                     PriorityNo = priorityConstant,
-                    DisplayStatus = ECdmDisplayStatus.InlineMessage,
+                    DisplayStatus = ECdmDisplayStatus.Show,
                     FailureCode = compatibilityMigrationResponseCDM.LocaleCompatibility.FailureCode,
                     OldPCLocale = compatibilityMigrationResponseCDM.LocaleCompatibility.OldPCLocale,
                     NewPCLocale = compatibilityMigrationResponseCDM.LocaleCompatibility.NewPCLocale,
@@ -193,10 +193,10 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 compatibilityStatusDetails.CompatibilityErrorList.Add(new CompatibilityErrorList()
                 {
                     NewPC = compatibilityMigrationResponseCDM.NewPC,
-                    ErrorCategory = ECdmErrorCategory.ProfileNameMismatch.ToString(),
+                    ErrorCategory = ECdmErrorCategory.ErrUserNameIncompat.ToString(),
                     ErrorType = EErrorType.ErrorDialog,
                     PriorityNo = priorityConstant,
-                    DisplayStatus = ECdmDisplayStatus.InlineMessage,
+                    DisplayStatus = ECdmDisplayStatus.Show,
                     FailureCode = compatibilityMigrationResponseCDM.ProfileCompatibility.FailureCode,
                     OldPCUserDisplayName = (role != null) ? role.DisplayName : string.Empty,
                     NewPCUserDisplayName = (newrole != null) ? newrole.DisplayName : string.Empty,

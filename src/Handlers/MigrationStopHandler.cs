@@ -54,7 +54,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
 
                 // Only a stop started from this client gets a reply; the source is then switched
                 // so a repeated acknowledgement sends no second reply.
-                if (DataMigrationInfo.MigrationStopInitiatedBy == EClientSource.SA)
+                if (DataMigrationInfo.MigrationStopInitiatedBy == EClientSource.UI)
                 {
                     DataMigrationInfo.MigrationStopInitiatedBy = EClientSource.CDM;
 

@@ -206,15 +206,15 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utilities
             bool _result = false;
             try
             {
-                // The stage round-trips through its name. Stages other than Precheck and
+                // The stage round-trips through its name. Stages other than PreCheck and
                 // Compatibility return false.
                 switch (Enum.Parse(typeof(ECdmStage), cdmStage.ToString(), true))
                 {
-                    case ECdmStage.Precheck:
+                    case ECdmStage.PreCheck:
                         ProcessPreCheckMessage(errorCategory);
                         _result = true;
                         break;
-                    case ECdmStage.Compatibility:
+                    case ECdmStage.CheckCompatibility:
                         ProcessCompatibilityMessage(errorCategory);
                         _result = true;
                         break;

@@ -277,7 +277,7 @@ namespace Torritix.DordeTor.Client.DataMigration.APIs
             {
                 // The compatibility stage is marked completed before the message is built, so the
                 // flag stays set even if building or sending fails afterwards.
-                DataMigrationInfo.CompatibilityStatusDetails.IsCompatabiltyStageCompleted = ECdmCompatibilityStatus.CompatibilityCheckCompleted;
+                DataMigrationInfo.CompatibilityStatusDetails.IsCompatabiltyStageCompleted = ECdmCompatibilityStatus.CheckCompatibilityCompleted;
                 BaseModel data = DataMigrationHelper.FormBaseModelReponseToCdm(CdmCommandTable.MigrationInfoInitHandler.MessageID,
                     CdmCommandTable.MigrationInfoInitHandler.Command);
                 // The first entry is the enum's default value, that is, the member whose
@@ -296,7 +296,7 @@ namespace Torritix.DordeTor.Client.DataMigration.APIs
                 // The tracker is registered before the message is sent, so a reply that arrives
                 // quickly still has an entry to clear. The key, callback and 300 passed here
                 // decide when SendTimeoutMessageToUI fires if no reply arrives.
-                MessageTracker.Register(EMessageTrackerkey.UninstallApplication, DataMigrationErrorsUtility.SendTimeoutMessageToUI, 300);
+                MessageTracker.Register(EMessageTrackerkey.Timeout, DataMigrationErrorsUtility.SendTimeoutMessageToUI, 300);
 
                 MessageRouter.SendMessageToExternalClient(data);
                 Logger.Info("Sucessfully constructed migrationinfo init  message");

@@ -94,8 +94,8 @@ public class NetworkStatusHandler : BaseHandler
 
             // Check the Compatibity Completion and send it to UI
             if (DataMigrationInfo.CompatibilityStatusDetails.IsCompatabiltyStageCompleted ==
-               ECdmCompatibilityStatus.Failure || DataMigrationInfo.CompatibilityStatusDetails.IsCompatabiltyStageCompleted ==
-               ECdmCompatibilityStatus.Success)
+               ECdmCompatibilityStatus.CheckCompatibilityCompleted || DataMigrationInfo.CompatibilityStatusDetails.IsCompatabiltyStageCompleted ==
+               ECdmCompatibilityStatus.CheckCompatibilitySuccess)
             {
                 if (DataMigrationInfo.NetworkBatteryStatusDetails.IsNetworkStatusSuccess &&
                     DataMigrationInfo.CompatibilityStatusDetails.CompatibilityStatusResponse != null)
