@@ -39,7 +39,15 @@ namespace TorritixDataManager
             var text = new StringBuilder();
             while (socket.State == WebSocketState.Open)
             {
-                var result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                WebSocketReceiveResult result;
+                try
+                {
+                    result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                }
+                catch (WebSocketException)
+                {
+                    break;
+                }
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     break;

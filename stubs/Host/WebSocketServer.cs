@@ -64,6 +64,8 @@ namespace Torritix.DordeTor.Client.WebSocketServer
             {
                 return;
             }
+            // An open connection would hold a graceful stop until its time-out.
+            client?.Abort();
             app.StopAsync().GetAwaiter().GetResult();
             app.DisposeAsync().AsTask().GetAwaiter().GetResult();
             app = null;
