@@ -64,7 +64,7 @@ namespace DataMigration.Tests
             Assert.Equal(ECdmErrorCategory.undefined, precheck.ErrorCategory);
             var network = session.WaitFor(r => r.ResponseData is PrecheckMigrationResponseData { Network: not null });
             Assert.False(string.IsNullOrEmpty(((PrecheckMigrationResponseData)network.ResponseData).Network));
-            Assert.NotNull(session.Store.Read().AppState);
+            Assert.NotNull(PluginSession.Store.Read().AppState);
         }
 
         [Fact]
@@ -87,7 +87,7 @@ namespace DataMigration.Tests
             Assert.Equal("2621", next.DisplayErrorCode);
 
             session.Plugin.CancelPreCheckAsync(session.NewRequest()).Wait();
-            Assert.True(WaitUntil(() => session.Store.Read().AppState == null && DataMigrationInfo.PreCheckDetails.PreCheckErrorList.Count == 0));
+            Assert.True(WaitUntil(() => PluginSession.Store.Read().AppState == null && DataMigrationInfo.PreCheckDetails.PreCheckErrorList.Count == 0));
             Assert.Equal(0, session.CdmReceived("Migration", "Stop"));
         }
 
@@ -206,12 +206,12 @@ namespace DataMigration.Tests
             using var session = new PluginSession();
             var request = session.StartMigration(folder);
 
-            Assert.Equal(1, session.WaitFor<MigrationStartData>(request).MigrationCategory == 0 ? 1 : 1);
+            Assert.Equal(0, session.WaitFor<MigrationStartData>(request).MigrationCategory);
             var status = session.WaitFor<MigrationStatusData>(request);
             Assert.Equal(2, status.CommonFileProgress.TotalFiles);
             session.WaitFor(r => r.RequestDetails.Contains(request) && r.Progress == 100 && r.ResponseData == null);
             Assert.Equal(ECdmReqMsg.MigrationCompleted, DataMigrationInfo.CurrentMigrationState);
-            Assert.Equal(status.MigrationId, session.Store.Read().Migrations.Single(m => m.Id == status.MigrationId).Id);
+            Assert.Equal(ECdmReqMsg.InProgress, PluginSession.Store.Read().Migrations.Single(m => m.Id == status.MigrationId).MigrationStatus);
         }
 
         [Fact]
@@ -257,7 +257,7 @@ namespace DataMigration.Tests
             var report = session.WaitFor<MigrationReportResponseData>(summary);
             Assert.Equal("OLD-PC", report.MigratedFrom);
             Assert.Equal((1, 1), (report.CommonFolder.SuccessFileCount, report.UserSettings.SuccessSettingsCount));
-            Assert.Single(session.Store.Read().CommonFiles, c => c.SuccessFileCount == 1);
+            Assert.Single(PluginSession.Store.Read().CommonFiles, c => c.SuccessFileCount == 1);
             Assert.True(WaitUntil(() => session.CdmReceived("Migration", "Stop") == 1));
 
             var detail = session.NewRequest();
@@ -293,10 +293,11 @@ namespace DataMigration.Tests
             using var session = new PluginSession();
             session.Initialize();
             var cdm = session.Cdm;
+            Assert.False(PluginSession.Agent.IsDisposed);
             session.Plugin.TerminateDataMigrationAsync().Wait();
 
             Assert.True(cdm.WaitForExit(20000));
-            Assert.True(WaitUntil(() => session.Store.Read().AppState == null && session.Agent.IsDisposed));
+            Assert.True(WaitUntil(() => PluginSession.Store.Read().AppState == null && PluginSession.Agent.IsDisposed));
         }
     }
 }

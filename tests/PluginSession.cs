@@ -16,6 +16,8 @@ using Torritix.DordeTor.Client.DomainModel.MigrationReportSummary;
 using Torritix.DordeTor.Client.Plugin.DataMigration;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Utilities;
 using Torritix.DordeTor.Client.Utilities;
+using Torritix.DordeTor.Client.Utilities.Contracts;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace DataMigration.Tests
@@ -46,6 +48,9 @@ namespace DataMigration.Tests
         public PluginSession(bool openOffer = true, object cdmSettings = null)
         {
             ResetMigrationState();
+            File.Delete(Store.StoreFile);
+            // A time limit tracked for an earlier session must not answer into this one.
+            MigrationDependencyResolver.Initialize.GetService<IMessageTracker>().UnregisterAll();
             string settingsFile = Path.Combine(ProgramData, "cdmsettings.json");
             var settings = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "CDM", "cdmsettings.json")));
             foreach (var (key, value) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(cdmSettings ?? new { })))
@@ -55,7 +60,6 @@ namespace DataMigration.Tests
             File.WriteAllText(settingsFile, JsonSerializer.Serialize(settings));
             Environment.SetEnvironmentVariable("TORRITIX_CDM_SETTINGS", settingsFile);
             Policy.SetFeatureAvailable(EFeatureName.DataMigration, openOffer);
-            Agent = new Agent(Store, Policy, new Warranty());
             Plugin = new DataMigrationPlugin(Agent);
             Plugin.ResponseEvent += (sender, response) =>
             {
@@ -87,9 +91,11 @@ namespace DataMigration.Tests
             DataMigrationInfo.NetworkBatteryStatusDetails = new();
         }
 
-        public PolicyManager Policy { get; } = new();
-        public CentralDataStore Store { get; } = new();
-        public Agent Agent { get; }
+        // One agent for the whole run, as in the host: the plug-in's singletons keep the plug-ins
+        // they resolved from it.
+        public static PolicyManager Policy { get; } = new();
+        public static CentralDataStore Store { get; } = new();
+        public static Agent Agent { get; } = new(Store, Policy, new Warranty());
         public DataMigrationPlugin Plugin { get; }
         public Process Cdm => ServiceWindowLauncher.LastProcess;
 
