@@ -154,7 +154,7 @@ namespace DataMigration.Tests
             Assert.Equal(((int)EMigrationFailureCodes.MIGRATION_COMPATIBILITY_INCOMPATIBLE_LOCALE).ToString(), result.DisplayErrorCode);
             var details = session.Plugin.FetchCompatibilityStatusDetailsAsync().Result;
             Assert.False(details.IsCompatibilityStatusSuccess);
-            Assert.Equal("de-DE", details.CompatibilityErrorList.Single().OldPCLocale);
+            Assert.Equal(("de-DE", ECdmDisplayStatus.Processed), (details.CompatibilityErrorList.Single().OldPCLocale, details.CompatibilityErrorList.Single().DisplayStatus));
         }
 
         [Fact]

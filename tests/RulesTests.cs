@@ -43,6 +43,29 @@ namespace DataMigration.Tests
         }
 
         [Fact]
+        public void UpdateProcessedMessages_MarksThePrecheckCategorySoTheNextErrorShows()
+        {
+            DataMigrationInfo.PreCheckDetails = new PreCheckDetails
+            {
+                PreCheckErrorList = new()
+                {
+                    new() { ErrorCategory = ECdmErrorCategory.Firewall, DisplayStatus = ECdmDisplayStatus.Show, PriorityNo = "4", FailureCode = 2631 },
+                    new() { ErrorCategory = ECdmErrorCategory.PowerBattery, DisplayStatus = ECdmDisplayStatus.Show, PriorityNo = "5", FailureCode = 2621 }
+                }
+            };
+            try
+            {
+                Assert.True(DataMigrationUtilities.UpdateProcessedMessages("firewall", ECdmStage.PreCheck));
+                var response = (PrecheckMigrationResponseData)DataMigrationUtilities.BuildUiResponse(DataMigrationInfo.PreCheckDetails, new PrecheckMigrationResponseData());
+                Assert.Equal((ECdmErrorCategory.PowerBattery, "2621"), (response.ErrorCategory, response.DisplayErrorCode));
+            }
+            finally
+            {
+                DataMigrationInfo.PreCheckDetails = new();
+            }
+        }
+
+        [Fact]
         public void GetSelectedCategoryForMigration_TellsSettingsOnlyFilesOnlyAndBoth()
         {
             var subSettingOnly = new List<UserSettings> { new() { Settings = new() { new() { SubSettings = new() { new() { Selected = true } } } } } };

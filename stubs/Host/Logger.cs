@@ -17,11 +17,18 @@ namespace Torritix.DordeTor.Client.Logger
     {
         private static readonly object syncObject = new();
 
+        /// <summary>Where information lines are also written, when set (the start program's console).</summary>
+        public static TextWriter Echo { get; set; }
+
         public static ILogger GetLogger(Type type, object repository = null) => new FileLogger(type.Name);
 
         private sealed class FileLogger(string name) : ILogger
         {
-            public void Info(string message) => Write("INFO", message);
+            public void Info(string message)
+            {
+                Write("INFO", message);
+                Echo?.WriteLine($"log: [{name}] {message}");
+            }
 
             public void Debug(string message) => Write("DEBUG", message);
 
