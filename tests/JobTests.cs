@@ -125,16 +125,21 @@ namespace DataMigration.Tests
             Assert.True(confirmation.PairingStatus);
             Assert.Equal("OLD-PC", confirmation.HostnameOfPairedPC);
             Assert.Equal("Latitude 7400", confirmation.ModelOfPairedPC);
+
+            session.Plugin.CancelPreCheckAsync(session.NewRequest()).Wait();
+            Assert.True(WaitUntil(() => session.CdmReceived("Migration", "Stop") == 1));
         }
 
         [Fact]
-        public void Pairing_ReportsAWrongCodeAndAMissingDevice()
+        public void Pairing_ReportsAWrongCodeAndAMissingDeviceAndTakesACodeTypedOnTheCdm()
         {
             using (var session = new PluginSession())
             {
                 Assert.False(session.Pair("000000x").PairingStatus);
+                session.Cdm.StandardInput.WriteLine(PluginSession.PairingCode());
+                session.WaitFor(r => r.ResponseData is PairingConfirmationData { PairingStatus: true });
             }
-            using var unreachable = new PluginSession(cdmSettings: new { OldPc = new { Name = "OLD-PC", Locale = "en-US", Reachable = false } });
+            using var unreachable = new PluginSession(cdmSettings: new { OldPc = new { Name = "OLD-PC", Locale = "en-US", PairingFailureCode = 2500 } });
             Assert.True(unreachable.Initialize().Success);
             var codeRequest = unreachable.NewRequest();
             unreachable.Plugin.CDMVerificationCodeRequestAsync(codeRequest).Wait();
@@ -146,7 +151,7 @@ namespace DataMigration.Tests
         [Fact]
         public void Compatibility_ReportsTheLocaleMismatchAndKeepsTheDetails()
         {
-            using var session = new PluginSession(cdmSettings: new { OldPc = new { Name = "OLD-PC", Model = "Latitude 7400", Locale = "de-DE", Reachable = true } });
+            using var session = new PluginSession(cdmSettings: new { OldPc = new { Name = "OLD-PC", Model = "Latitude 7400", Locale = "de-DE" } });
             var result = session.Compatibility();
 
             Assert.Equal(ECdmErrorCategory.ErrLocaleIncompat.ToString(), result.ErrorCategory);
@@ -266,6 +271,21 @@ namespace DataMigration.Tests
             // The UI expands the tree of the report it opened with the same request.
             session.Plugin.ExpandDetailReportTreeAsync(detail, DataMigrationInfo.MigrationId, new() { "Files" }, new ReportFolderTreeDetailsToCdm { Path = folder }).Wait();
             Assert.True(WaitUntil(() => session.Count(r => r.RequestDetails.Contains(detail) && r.ResponseData is FolderTreeDetailsList) == 2));
+        }
+
+        [Fact]
+        public void Notifications_PairingRestartsWhenTheNetworkThatBrokeItIsBack()
+        {
+            using var session = new PluginSession(cdmSettings: new { OldPc = new { Name = "OLD-PC", Model = "Latitude 7400", Locale = "en-US", PairingFailureCode = 2497 } });
+            Assert.True(session.Initialize().Success);
+            var codeRequest = session.NewRequest();
+            session.Plugin.CDMVerificationCodeRequestAsync(codeRequest).Wait();
+            session.WaitFor<PairingVerificationCodeRequestData>(codeRequest);
+            session.Plugin.VerificationCodeResponseAsync(session.NewRequest(), PluginSession.PairingCode()).Wait();
+            Assert.True(WaitUntil(() => DataMigrationInfo.RestartPairingInit));
+
+            session.Cdm.StandardInput.WriteLine("network 0");
+            Assert.True(WaitUntil(() => session.CdmReceived("Pairing", "Init") == 2 && session.Count(r => r.ResponseData is PairingVerificationCodeRequestData) == 2));
         }
 
         [Fact]

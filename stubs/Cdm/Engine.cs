@@ -40,7 +40,8 @@ namespace TorritixDataManager
         public string Model { get; set; }
         public string Locale { get; set; }
         public string UserName { get; set; }
-        public bool Reachable { get; set; } = true;
+        /// <summary>0 pairs; 2500: no device found; 2497: the network dropped (until it is back).</summary>
+        public int PairingFailureCode { get; set; }
         public long TransferSpeed { get; set; }
         public List<FolderInfo> Folders { get; set; } = new();
         public List<string> Settings { get; set; } = new();
@@ -55,6 +56,7 @@ namespace TorritixDataManager
         private readonly Dictionary<string, int> failures = new(settings.PreCheckFailures);
         private readonly string logFile = Path.Combine(AppContext.BaseDirectory, "cdm.log");
         private string pairingCode;
+        private int pairingFailure = settings.OldPc.PairingFailureCode;
         private volatile bool migrationRunning;
         private CancellationTokenSource migrationCancel = new();
         private DateTime migrationStarted;
@@ -188,6 +190,10 @@ namespace TorritixDataManager
                 switch (words[0])
                 {
                     case "network":
+                        if (code == 0 && pairingFailure == 2497)
+                        {
+                            pairingFailure = 0;
+                        }
                         await SendNetworkStatusAsync(code);
                         break;
                     case "battery":
@@ -273,9 +279,9 @@ namespace TorritixDataManager
 
         private Dictionary<string, object> Confirmation(string code)
         {
-            if (!settings.OldPc.Reachable)
+            if (pairingFailure != 0)
             {
-                return new() { [ECdmRequestMessage.PairingStatus.ToString()] = false, [ECdmRequestMessage.FailureCode.ToString()] = "2500", [ECdmRequestMessage.ErrorDetails.ToString()] = "No device found", [ECdmRequestMessage.RetryDelayTime.ToString()] = "30" };
+                return new() { [ECdmRequestMessage.PairingStatus.ToString()] = false, [ECdmRequestMessage.FailureCode.ToString()] = pairingFailure.ToString(), [ECdmRequestMessage.ErrorDetails.ToString()] = pairingFailure == 2500 ? "No device found" : "Network dropped", [ECdmRequestMessage.RetryDelayTime.ToString()] = "30" };
             }
             bool paired = code != null && code == pairingCode;
             Log(paired ? $"Paired with {settings.OldPc.Name}" : "Wrong pairing code: " + code);
