@@ -921,6 +921,13 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                 ERequestType.MigrationCompleteOnTarget,
                 ERequestType.MigrationStart
             };
+            // A retry comes with a new request; the entry of the migration it retries is dropped so
+            // that the answers reach the new one.
+            var previousMigration = DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.MigrationStart)).Key;
+            if (previousMigration != null)
+            {
+                DataMigrationHelper.MigrationInProgress.Remove(previousMigration);
+            }
             DataMigrationHelper.MigrationInProgress.Add(requestArgs, allowedMsg);
             BaseCommand data = new()
             {

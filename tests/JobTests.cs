@@ -217,6 +217,11 @@ namespace DataMigration.Tests
             session.WaitFor(r => r.RequestDetails.Contains(request) && r.Progress == 100 && r.ResponseData == null);
             Assert.Equal(ECdmReqMsg.MigrationCompleted, DataMigrationInfo.CurrentMigrationState);
             Assert.Equal(ECdmReqMsg.InProgress, PluginSession.Store.Read().Migrations.Single(m => m.Id == status.MigrationId).MigrationStatus);
+
+            var retry = session.NewRequest();
+            session.Plugin.SendMigrationStartMessageAsync(null, null, null, null, true, retry, "session-1").Wait();
+            session.WaitFor<MigrationStartData>(retry);
+            Assert.Equal(2, session.CdmReceived("Migration", "Start"));
         }
 
         [Fact]
