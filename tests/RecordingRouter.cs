@@ -10,9 +10,8 @@ namespace DataMigration.Tests
     {
         public List<BaseModel> ToCdm { get; } = new();
         public List<MessageResponse> ToUi { get; } = new();
-        public List<BaseCommand> Internal { get; } = new();
 
-        public void ProcessInternalRequest(BaseCommand request) => Internal.Add(request);
+        public void ProcessInternalRequest(BaseCommand request) { }
         public void ProcessExternalRequest(BaseModel request) => ToCdm.Add(request);
         public void SendMessageToExternalClient(BaseModel message) => ToCdm.Add(message);
         public void SendMessageToInternalClient(MessageResponse response) => ToUi.Add(response);

@@ -42,15 +42,12 @@ namespace Torritix.DordeTor.Client.AgentContracts
         /// <summary>True once a plug-in raised "DisposeAgent".</summary>
         public bool IsDisposed { get; private set; }
 
-        public event EventHandler<EventManagerArgs> EventRaised;
-
         public void RaiseEvent(string eventName, object sender, EventManagerArgs args, bool waitForHandlers)
         {
             if (eventName == "DisposeAgent")
             {
                 IsDisposed = true;
             }
-            EventRaised?.Invoke(sender, args);
         }
     }
 

@@ -65,7 +65,7 @@ namespace Torritix.DordeTor.Client.MessageRouter
         /// <summary>Registers the router for the given external client sources.</summary>
         public static void InitializeMessageRouter(IServiceCollection services, List<EClientSource> clientSources)
         {
-            services.AddSingleton<IMessageRouterManager>(provider => new MessageRouterManager(provider, clientSources));
+            services.AddSingleton<IMessageRouterManager>(provider => new MessageRouterManager(provider));
         }
     }
 
@@ -77,15 +77,12 @@ namespace Torritix.DordeTor.Client.MessageRouter
         private readonly List<IDataMigration> plugins = new();
         private readonly ConcurrentDictionary<EClientSource, string> sessions = new();
 
-        public MessageRouterManager(IServiceProvider serviceProvider, List<EClientSource> clientSources)
+        public MessageRouterManager(IServiceProvider serviceProvider)
         {
             provider = serviceProvider;
-            ClientSources = clientSources;
             server = provider.GetService<IWebSocketServerManager>();
             server.MessageReceived += OnExternalMessage;
         }
-
-        public List<EClientSource> ClientSources { get; }
 
         /// <summary>Options every message to or from the external client is (de)serialized with.</summary>
         public static JsonSerializerOptions JsonOptions { get; } = new();
