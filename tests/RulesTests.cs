@@ -141,7 +141,7 @@ namespace DataMigration.Tests
             api.Invoke(new BaseCommand { MessageId = ECdmHandlerApi.MigrationInfo.ToString(), Command = ECdmFlowCommand.SendFolderDeatils.ToString() });
 
             Assert.Equal("FolderTreeDetails", Assert.Single(router.ToCdm).MessageHeader.Command);
-            Thread.Sleep(TimeSpan.FromSeconds(300 * 0.01 + 1));
+            Assert.True(SpinWait.SpinUntil(() => router.ToUi.Count > 0, TimeSpan.FromSeconds(20)));
             var error = Assert.IsType<ErrorDetailsData>(Assert.Single(router.ToUi).ResponseData);
             Assert.Equal((int)EMigrationFailureCodes.GENERIC_ERROR, error.FailureCode);
         }
