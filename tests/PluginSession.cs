@@ -218,6 +218,12 @@ namespace DataMigration.Tests
                 Cdm.Kill();
                 Cdm.WaitForExit();
             }
+            // The host stops a plug-in once: a second stop would run in the background into the
+            // next test and stop the server and delete the certificate that test has just made.
+            if (Plugin.PluginExecutionState == Torritix.Client.Framework.Interfaces.DataContracts.EnumContracts.EPluginExecutionState.Stopped)
+            {
+                return;
+            }
             Plugin.OnStopPlugin();
             // The plug-in stops in the background; the server it stops is shared with the next test.
             var deadline = DateTime.UtcNow.AddSeconds(20);
