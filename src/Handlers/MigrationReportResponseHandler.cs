@@ -95,9 +95,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 // later steps can read it without the message.
                 var report = JsonSerializer.Deserialize<MigrationReport>(message.MessageHeader.Message[ECdmRequestMessage.MigrationReport.ToString()].ToString());
                 DataMigrationInfo.MigrationReport = report;
-                // The store call below is given this value unconverted, even though its field is
-                // named in seconds. A value that fails to parse is stored as 0 instead of throwing
-                // here.
+                // The CDM reports milliseconds; the record keeps whole seconds. A value that fails
+                // to parse is stored as 0 instead of throwing here.
                 bool success = long.TryParse(message.MessageHeader.Message[ECdmRequestMessage.TimeElapsed.ToString()].ToString(), out long timeElapsedMilliseconds);
                 // Blocks on the async save so that the record exists before the summary is built
                 // and the stop request is sent.
@@ -107,7 +106,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                     MigrationStatus = DataMigrationInfo.CurrentMigrationState,
                     EndDate = DateTime.Now,
                     SourcePC = message.MessageHeader.Message[ECdmRequestMessage.MigratedFrom.ToString()].ToString(),
-                    TimeElapsedInSeconds = success ? timeElapsedMilliseconds : 0,
+                    TimeElapsedInSeconds = success ? timeElapsedMilliseconds / 1000 : 0,
                     MigrationReportPath = report.Path
 
                 }).ConfigureAwait(false).GetAwaiter().GetResult();
