@@ -255,11 +255,11 @@ namespace DataMigration.Tests
         [Fact]
         public void Summary_ReportsTheMigrationSavesItsCountsAndShowsTheDetailedReport()
         {
-            string folder = Directory.CreateTempSubdirectory().FullName;
-            Directory.CreateDirectory(Path.Combine(folder, "Photos"));
-            File.WriteAllText(Path.Combine(folder, "Photos", "a.jpg"), "abc");
-            using var session = new PluginSession();
-            var migration = session.StartMigration(folder);
+            string photos = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Photos");
+            Directory.CreateDirectory(Path.Combine(photos, "2024"));
+            File.WriteAllText(Path.Combine(photos, "2024", "a.jpg"), "abc");
+            using var session = new PluginSession(cdmSettings: new { MigrationSeconds = 2 });
+            var migration = session.StartMigration(photos);
             session.WaitFor(r => r.RequestDetails.Contains(migration) && r.Progress == 100 && r.ResponseData == null);
 
             var summary = session.NewRequest();
@@ -268,14 +268,18 @@ namespace DataMigration.Tests
             Assert.Equal("OLD-PC", report.MigratedFrom);
             Assert.Equal((1, 1), (report.CommonFolder.SuccessFileCount, report.UserSettings.SuccessSettingsCount));
             Assert.Single(PluginSession.Store.Read().CommonFiles, c => c.SuccessFileCount == 1);
+            // The CDM reports milliseconds; the record keeps the seconds the summary shows.
+            long seconds = (long)TimeSpan.Parse(report.TimeElapsed).TotalSeconds;
+            Assert.True(seconds >= 2);
+            Assert.Equal(seconds, PluginSession.Store.Read().Migrations.Single(m => m.Id == DataMigrationInfo.MigrationId).TimeElapsedInSeconds);
             Assert.True(WaitUntil(() => session.CdmReceived("Migration", "Stop") == 1));
 
             var detail = session.NewRequest();
-            session.Plugin.ViewDetailReportAsync(detail, DataMigrationInfo.MigrationId, new() { "Files" }, new ReportFolderTreeDetailsToCdm { Path = folder }).Wait();
-            Assert.Equal(Path.GetFileName(folder), session.WaitFor<FolderTreeDetailsList>(detail).FolderTreeDetails.Single().FolderName);
-            // The UI expands the tree of the report it opened with the same request.
-            session.Plugin.ExpandDetailReportTreeAsync(detail, DataMigrationInfo.MigrationId, new() { "Files" }, new ReportFolderTreeDetailsToCdm { Path = folder }).Wait();
-            Assert.True(WaitUntil(() => session.Count(r => r.RequestDetails.Contains(detail) && r.ResponseData is FolderTreeDetailsList) == 2));
+            session.Plugin.ViewDetailReportAsync(detail, DataMigrationInfo.MigrationId, new() { "Files" }, new ReportFolderTreeDetailsToCdm()).Wait();
+            Assert.Equal("Photos", session.WaitFor<FolderTreeDetailsList>(detail).FolderTreeDetails.Single().FolderName);
+            // The UI expands a folder of the report it opened with the same request.
+            session.Plugin.ExpandDetailReportTreeAsync(detail, DataMigrationInfo.MigrationId, new() { "Files" }, new ReportFolderTreeDetailsToCdm { Path = photos }).Wait();
+            session.WaitFor(r => r.RequestDetails.Contains(detail) && r.ResponseData is FolderTreeDetailsList { FolderTreeDetails: [{ FolderName: "2024" }] });
         }
 
         [Fact]

@@ -166,7 +166,8 @@ namespace TorritixDataManager
                     await ReplyAsync(request, "ReportResponse", Report());
                     break;
                 case ("Migration", "DetailedReport"):
-                    await ReplyAsync(request, "DetailedReportResponse", new() { [ECdmRequestMessage.ReportFolderTreeDetails.ToString()] = migratedFolders });
+                    var folder = Read<ReportFolderTreeDetailsToCdm>(header.Message, ECdmRequestMessage.ReportFolderTreeDetails.ToString());
+                    await ReplyAsync(request, "DetailedReportResponse", new() { [ECdmRequestMessage.ReportFolderTreeDetails.ToString()] = DetailedReport(folder?.Path) });
                     break;
                 default:
                     Log($"No answer for {header.MessageID}->{header.Command}");
@@ -362,6 +363,19 @@ namespace TorritixDataManager
         {
             var files = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Select(f => new FileInfo(f));
             return new FolderTreeDetailsData { FolderName = Path.GetFileName(path), FolderFullName = path, TotalSizeBytes = files.Sum(f => f.Length), HasChildren = Directory.EnumerateDirectories(path).Any() };
+        }
+
+        /// <summary>The migrated folders; for a path in one of them, that folder's subfolders.</summary>
+        private List<FolderTreeDetailsData> DetailedReport(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                return migratedFolders;
+            }
+            string folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+            bool migrated = migratedFolders.Select(f => Path.TrimEndingDirectorySeparator(Path.GetFullPath(f.FolderFullName)))
+                .Any(m => folder == m || folder.StartsWith(m + Path.DirectorySeparatorChar));
+            return migrated && Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Folder).ToList() : new();
         }
 
         /// <summary>Acknowledges the start, reports progress and completion from a task of its own.</summary>
