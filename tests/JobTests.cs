@@ -114,6 +114,13 @@ namespace DataMigration.Tests
             var trust = session.NewRequest();
             session.Plugin.InitiateTrustNetworkAsync(trust).Wait();
             Assert.True(session.WaitFor<PrecheckMigrationResponseData>(trust).Success);
+
+            // A code request after the passed precheck was cancelled keeps network events muted.
+            session.Plugin.CancelPreCheckAsync(session.NewRequest()).Wait();
+            session.Plugin.CDMVerificationCodeRequestAsync(session.NewRequest()).Wait();
+            session.Cdm.StandardInput.WriteLine($"network {(int)InternalErrorCode.E_NET_BLUETOOTH_RETRY}");
+            Assert.True(WaitUntil(() => DataMigrationInfo.NetworkBatteryStatusDetails.FailureCode == (int)InternalErrorCode.E_NET_BLUETOOTH_RETRY));
+            Assert.False(session.Sees(r => r.ResponseData is ErrorDetailsData, 1));
         }
 
         [Fact]
@@ -170,6 +177,7 @@ namespace DataMigration.Tests
             using var session = new PluginSession();
             var details = session.MigrationInfo();
             Assert.Equal(new[] { "Documents", "Desktop" }, details.DriveMappings.Select(m => m.Source.Name));
+            Assert.True(details.UserAccounts.Single().LoggedInUser);
             Assert.NotEmpty(details.DriveSpaceInfo.DriveSpace);
 
             var tree = session.NewRequest();

@@ -134,6 +134,98 @@ namespace DataMigration.Tests
         }
 
         [Fact]
+        public void JobStatusRequestFromTheCdm_IsAnsweredWithTheJobIdUnderItsKey()
+        {
+            var router = new RecordingRouter();
+            var request = Notification("CDMJobStatus", new());
+            request.MetaData.MessageType = EMessageType.Request;
+            DataMigrationInfo.CdmJobID = "7";
+            try
+            {
+                new CDMJobStatusGetHandler(router, new DataMigrationErrorsUtility(router), new FlowManager(), new MessageTracker()).Invoke(request);
+                Assert.Equal("7", Assert.Single(router.ToCdm).MessageHeader.Message[ECdmRequestMessage.JobID.ToString()]);
+            }
+            finally
+            {
+                DataMigrationInfo.CdmJobID = null;
+            }
+        }
+
+        [Fact]
+        public void StatusMessagesWithoutProgress_ReachTheUiWithNoProgress()
+        {
+            var router = new RecordingRouter();
+            var errors = new DataMigrationErrorsUtility(router);
+            DataMigrationInfo.MigrationId = "m-1";
+            try
+            {
+                new MigrationInfoStatusHandler(router, new MessageTracker(), errors, new FlowManager()).Invoke(Notification("MigrationInfo", new()));
+                new MigrationStatusHandler(router, new MessageTracker(), errors, null, new FlowManager()).Invoke(Notification("Migration", new()
+                {
+                    [ECdmRequestMessage.MigrationId.ToString()] = "m-1",
+                    [ECdmRequestMessage.CommonFileProgress.ToString()] = "{\"TotalFiles\":2}",
+                    [ECdmRequestMessage.SettingMigrationProgress.ToString()] = "[]"
+                }));
+
+                Assert.Equal(new[] { null, typeof(MigrationStatusData) }, router.ToUi.Select(r => r.ResponseData?.GetType()));
+                Assert.All(router.ToUi, r => Assert.Equal(0, r.Progress));
+            }
+            finally
+            {
+                DataMigrationInfo.MigrationId = null;
+            }
+        }
+
+        [Fact]
+        public void FailedMigrationStart_ReachesTheUiWithoutMarkingTheMigrationStarted()
+        {
+            var router = new RecordingRouter();
+            var ack = Notification("Migration", new() { [ECdmRequestMessage.CdmJobId.ToString()] = "7" });
+            ack.MessageHeader.Status = false;
+            try
+            {
+                new MigrationStartHandler(router, new DataMigrationErrorsUtility(router)).Invoke(ack);
+                Assert.IsType<MigrationStartData>(Assert.Single(router.ToUi).ResponseData);
+                Assert.False(DataMigrationInfo.IsMigrationStarted);
+                Assert.NotEqual(ECdmReqMsg.MigrationInProgress, DataMigrationInfo.CurrentMigrationState);
+            }
+            finally
+            {
+                (DataMigrationInfo.CdmJobID, DataMigrationInfo.IsMigrationStarted, DataMigrationInfo.CurrentMigrationState) = (null, false, default);
+            }
+        }
+
+        [Fact]
+        public void CompatibilityReplyThatCannotBeRead_EndsInTheGenericErrorNotAnEarlierResult()
+        {
+            var router = new RecordingRouter();
+            DataMigrationInfo.CompatibilityStatusDetails = new() { IsCompatibilityStatusSuccess = true };
+            try
+            {
+                new CompatibilityMigrationResponseHandler(router, new DataMigrationErrorsUtility(router)).Invoke(Notification("Compatibility", new()
+                {
+                    [ECdmRequestMessage.JobID.ToString()] = "7",
+                    [ECdmCompatibility.LocaleCompatibility.ToString()] = "not json"
+                }));
+                Assert.Equal((int)EMigrationFailureCodes.GENERIC_ERROR, Assert.IsType<ErrorDetailsData>(Assert.Single(router.ToUi).ResponseData).FailureCode);
+            }
+            finally
+            {
+                (DataMigrationInfo.CdmJobID, DataMigrationInfo.CompatibilityStatusDetails) = (null, new() { IsCompatabiltyStageCompleted = ECdmCompatibilityStatus.Uncompleted });
+            }
+        }
+
+        [Fact]
+        public void InitAck_CarriesTheSubscriptionDatesAsIsoTimestamps()
+        {
+            var subscription = new CdmSubcription { StartDate = new DateTime(2026, 1, 2, 3, 4, 5), EndDate = new DateTime(2027, 1, 2, 3, 4, 5) };
+            var ack = new DataMigrationInitUtility(null).AddCdmInfoDetails(subscription, null, new BaseModel { MessageHeader = new MessageHeader { Message = new() } });
+
+            Assert.Matches(@"^2026-01-02T03:04:05[+-][0-9]{2}:[0-9]{2}$", (string)ack.MessageHeader.Message[EInitMessage.StartDate.ToString()]);
+            Assert.Matches(@"^2027-01-02T03:04:05[+-][0-9]{2}:[0-9]{2}$", (string)ack.MessageHeader.Message[EInitMessage.EndDate.ToString()]);
+        }
+
+        [Fact]
         public void TrackedRequest_WithoutAnswerInTimeSendsTheGenericError()
         {
             var router = new RecordingRouter();

@@ -81,11 +81,11 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             if (Convert.ToBoolean(DataMigrationInfo.PreCheckDetails.IsPreCheckSuccess))
             {
-                // Battery and network events are handled again from this point; cancelling the
-                // pre-check sets this flag to true.
-                DataMigrationInfo.IgnoreBatteryNetworkEvents = false;
                 if (!DataMigrationInfo.IsPreCheckCancelledInUI)
                 {
+                    // Battery and network events are handled again from this point; a pre-check
+                    // cancelled in the UI keeps them ignored.
+                    DataMigrationInfo.IgnoreBatteryNetworkEvents = false;
                     FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.Complete.ToString());
                 }
             }

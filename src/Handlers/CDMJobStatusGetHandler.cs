@@ -66,9 +66,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             {
                 var responseMessage = DataMigrationHelper.FormBaseModelReponseToCdm(CdmCommandTable.JobStatusGetHandler.MessageID, CdmCommandTable.JobStatusGetHandler.Command);
                 responseMessage.MessageHeader.Message.Add(ECdmRequestMessage.Status.ToString(), true);
-                // The current job ID is used as the key, mapped to this reply's own sequence
-                // number; an empty or null CdmJobID would make this Add fail.
-                responseMessage.MessageHeader.Message.Add(DataMigrationInfo.CdmJobID, responseMessage.MetaData.SequenceNumber);
+                // The current job ID goes under the JobID key, as in the plug-in's own job-status query.
+                responseMessage.MessageHeader.Message.Add(ECdmRequestMessage.JobID.ToString(), DataMigrationInfo.CdmJobID);
                 MessageRouter.SendMessageToExternalClient(responseMessage);
                 Logger.Debug("Successfully send job status Get response to CDM.");
             }

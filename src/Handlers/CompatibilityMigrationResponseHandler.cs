@@ -100,8 +100,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
         {
             Logger.Info("Compatibility Migration response From CDM");
             Logger.Debug(message.ToString());
-            // A parse failure is only logged here, so the existing CompatibilityStatusDetails
-            // remain and Invoke goes on with them.
+            // A parse failure is logged here and passed on, so Invoke sends no result built from
+            // the earlier CompatibilityStatusDetails and reports the CDM failure instead.
             try
             {
                 ProfileCompatibility profileCompatibility = null;
@@ -119,9 +119,9 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                     JobID = message.MessageHeader.Message[ECdmRequestMessage.JobID.ToString()].ToString(),
                     Component = message.MessageHeader.Message[ECdmRequestMessage.Component.ToString()].ToString(),
                 };
-                // Calling ToString on a missing or null value throws before this null check runs,
-                // so the check never catches an absent profile.
-                if (message.MessageHeader.Message[ECdmCompatibility.ProfileCompatibility.ToString()].ToString() != null)
+                // An absent or empty profile entry is skipped; CheckProfileCompatibility then
+                // counts the missing profile as incompatible.
+                if (!string.IsNullOrEmpty(message.MessageHeader.Message.GetValueOrDefault(ECdmCompatibility.ProfileCompatibility.ToString())?.ToString()))
                 {
                     profileCompatibility = JsonSerializer.Deserialize<ProfileCompatibility>(message.MessageHeader.Message[ECdmCompatibility.ProfileCompatibility.ToString()].ToString(), jsonSerializerOptions);
                     DisplayErrorCodeForProfile = profileCompatibility.FailureCode;
@@ -133,6 +133,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             catch (Exception e)
             {
                 Logger.Error($"Failed to send Compatibility Error Details from Core to UI: {e.Message}");
+                throw;
             }
         }
 
@@ -174,8 +175,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 priorityConstant++;
                 Logger.Info("Profile mismatch found between Source and Target PC");
                 // Only the logged-in account on each PC is used to supply the display names.
-                UserAccounts Profile = compatibilityMigrationResponseCDM.ProfileCompatibility.OldPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
-                UserAccounts NewProfile = compatibilityMigrationResponseCDM.ProfileCompatibility.NewPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
+                UserAccounts Profile = compatibilityMigrationResponseCDM.ProfileCompatibility?.OldPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
+                UserAccounts NewProfile = compatibilityMigrationResponseCDM.ProfileCompatibility?.NewPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
                 // When there is no logged-in account, the default objects stay in place and give
                 // their default DisplayName.
                 UserAccounts role = new();
@@ -197,7 +198,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                     ErrorType = EErrorType.ErrorDialog,
                     PriorityNo = priorityConstant,
                     DisplayStatus = ECdmDisplayStatus.Show,
-                    FailureCode = compatibilityMigrationResponseCDM.ProfileCompatibility.FailureCode,
+                    FailureCode = compatibilityMigrationResponseCDM.ProfileCompatibility?.FailureCode,
                     OldPCUserDisplayName = (role != null) ? role.DisplayName : string.Empty,
                     NewPCUserDisplayName = (newrole != null) ? newrole.DisplayName : string.Empty,
                 });

@@ -134,7 +134,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             }
             if (request.MessageHeader.Message.ContainsKey(ECdmMigrationDetails.UserAccounts.ToString()))
             {
-                migrationDetails.UserAccounts = JsonSerializer.Deserialize<List<UserAccounts>>(request.MessageHeader.Message[ECdmMigrationDetails.UserAccounts.ToString()].ToString(), options);
+                // The accounts come wrapped in an object, as the array under "UserAccount".
+                migrationDetails.UserAccounts = JsonSerializer.Deserialize<Dictionary<string, List<UserAccounts>>>(request.MessageHeader.Message[ECdmMigrationDetails.UserAccounts.ToString()].ToString(), options)["UserAccount"];
             }
             // The picture and profile name come from the logged-in user info stored in shared
             // state, not from this message's LoggedInUserInfo field. The picture is sent to the UI

@@ -87,7 +87,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             {
                 return val.ToString();
             }
-            return string.Empty;
+            return "0";
         }
     }
 }

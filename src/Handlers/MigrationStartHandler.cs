@@ -45,9 +45,12 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 //Update CDM Tag with CDM JobId 
                 DataMigrationInfo.CdmJobID = message.MessageHeader.Message[ECdmRequestMessage.CdmJobId.ToString()].ToString();
                 // State is set before the UI is told, so handlers that run later see the migration
-                // as in progress.
-                DataMigrationInfo.CurrentMigrationState = ECdmReqMsg.MigrationInProgress;
-                DataMigrationInfo.IsMigrationStarted = true;
+                // as in progress; a failed start (status false) leaves it unchanged.
+                if (message.MessageHeader.Status)
+                {
+                    DataMigrationInfo.CurrentMigrationState = ECdmReqMsg.MigrationInProgress;
+                    DataMigrationInfo.IsMigrationStarted = true;
+                }
                 // Cleared at every start, so a stale id from an earlier run is not carried into
                 // the new migration.
                 DataMigrationInfo.MigrationId = null;

@@ -136,7 +136,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             }
         }
         /// <summary>
-        /// Returns an empty string when the map is null or the key is absent.
+        /// Returns "0" when the map is null or the key is absent, so such a status reports no progress.
         /// </summary>
         private static string ConvertDictonaryToString(Dictionary<string, object> messageKeys, string key)
         {
@@ -148,7 +148,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 }
             }
 
-            return string.Empty;
+            return "0";
         }
     }
 }

@@ -105,8 +105,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utilities
             if (cdmDetails != null)
             {
                 responseObject.MessageHeader.Message.Add(EInitMessage.ServiceLevelCode.ToString(), cdmDetails.ServiceLevelCode);
-                responseObject.MessageHeader.Message.Add(EInitMessage.StartDate.ToString(), cdmDetails.StartDate.ToString("yyyy-MM-ddTHH:mm:sssz"));
-                responseObject.MessageHeader.Message.Add(EInitMessage.EndDate.ToString(), cdmDetails.EndDate.ToString("yyyy-MM-ddTHH:mm:sssz"));
+                responseObject.MessageHeader.Message.Add(EInitMessage.StartDate.ToString(), cdmDetails.StartDate.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+                responseObject.MessageHeader.Message.Add(EInitMessage.EndDate.ToString(), cdmDetails.EndDate.ToString("yyyy-MM-ddTHH:mm:sszzz"));
             }
             if (deviceDetails != null)
             {
@@ -138,6 +138,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utilities
                 else
                 {
                     response.MessageHeader.Message.Add(EInitMessage.DefaultProxyAddress.ToString(), string.Empty);
+                    response.MessageHeader.Message.Add(EInitMessage.ProxyAddress.ToString(), string.Empty);
                     response.MessageHeader.Message.Add(EInitMessage.ProxyPort.ToString(), string.Empty);
                     response.MessageHeader.Message.Add(EInitMessage.ProxyUserName.ToString(), string.Empty);
                     response.MessageHeader.Message.Add(EInitMessage.ProxyPassword.ToString(), string.Empty);

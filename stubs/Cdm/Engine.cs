@@ -338,7 +338,7 @@ namespace TorritixDataManager
         {
             [ECdmRequestMessage.JobID.ToString()] = jobId,
             [ECdmMigrationDetails.UserSettings.ToString()] = new List<UserSettingsForDetails> { new() { SourceUserName = OldPcUserName, TargetUserName = UserName } },
-            [ECdmMigrationDetails.UserAccounts.ToString()] = new List<UserAccounts> { new() { DisplayName = OldPcUserName, LoggedInUser = true } },
+            [ECdmMigrationDetails.UserAccounts.ToString()] = new Dictionary<string, List<UserAccounts>> { ["UserAccount"] = new() { new() { DisplayName = OldPcUserName, LoggedInUser = true } } },
             [ECdmMigrationDetails.DriveMappings.ToString()] = DriveMappings(),
             [ECdmMigrationDetails.DriveSpaceInfo.ToString()] = DriveSpace()
         };

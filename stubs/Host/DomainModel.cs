@@ -22,7 +22,6 @@ namespace Torritix.DordeTor.Client.DomainModel
         public EMessageType MessageType { get; set; }
         public bool AckRequired { get; set; }
         public string SessionSignature { get; set; }
-        public long SequenceNumber { get; set; }
     }
 
     /// <summary>Content of a <see cref="BaseModel"/>.</summary>

@@ -177,10 +177,8 @@ namespace Torritix.DordeTor.Client.DataMigration
                     return false;
                 }
                 installDetails = await centralDataStore.GetInstallDetailsAsync();
-                // This path is built from the parent of the install folder, while the launch path
-                // sits inside the install folder itself, so the two can name different files.
-                string parentpath = Directory.GetParent(installDetails.InstallDir).FullName;
-                string cdmInstallDirPath = Path.Combine(parentpath, Path.Combine("CDM", "TorritixDataManager.exe"));
+                // The same path the launch uses: the CDM folder inside the install folder.
+                string cdmInstallDirPath = Path.Combine(installDetails.InstallDir, Path.Combine("CDM", "TorritixDataManager.exe"));
                 // Only an instance whose executable path matches the expected location counts as
                 // running; a process with the same name elsewhere does not, and
                 // ReadProcessMemory-style access errors on MainModule fall to the catch and give
