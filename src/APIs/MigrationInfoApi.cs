@@ -74,8 +74,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         }
 
         /// <summary>
-        /// Unlike the other senders, a failure here is only logged and HandleCDMException is not
-        /// called.
+        /// Like the other senders, a failure here is logged and HandleCDMException is called.
         /// </summary>
         private void SendDriveMappingInfoToCdm()
         {
@@ -92,6 +91,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
             catch (Exception ex)
             {
                 Logger.Error("Failed to construct MigrationInfo SetDriveMapping message:" + ex.Message);
+                DataMigrationErrorsUtility.HandleCDMException();
             }
         }
 

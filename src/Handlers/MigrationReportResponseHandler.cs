@@ -225,9 +225,9 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 viewSummaryInfoDetails.Version= "1.0" ;
                 viewSummaryInfoDetails.ServiceTag = deviceDetailsFromDb.ServiceTag;
                 viewSummaryInfoDetails.OsLocale = CultureInfo.CurrentUICulture.Name;
-                // Local time is used, even though the field name says UTC. Invariant culture keeps
-                // the digits and separators fixed.
-                viewSummaryInfoDetails.Date_UTC = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                // UTC, as the field name says. Invariant culture keeps the digits and separators
+                // fixed.
+                viewSummaryInfoDetails.Date_UTC = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 viewSummaryInfoDetails.AverageTransferSpeedInKbps = ConvertTrensferSpeedUnitToKbps(DataMigrationInfo.AverageTransferSpeed);
                 viewSummaryInfoDetails.TotalFilesCopied = Convert.ToInt32(commonFiles.SuccessFileCount);
                 viewSummaryInfoDetails.TotalDataTransferredInMB = ConvertBytesToMegabytes(commonFiles.DataTransferredInBytes);

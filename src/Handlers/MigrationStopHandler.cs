@@ -48,9 +48,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 // once the stop is confirmed.
                 DataMigrationInfo.IgnoreBatteryNetworkEvents = true;
                 DataMigrationInfo.IsViewSummaryStage = false;
-                // The returned task is not awaited, so a failure inside it does not reach the
-                // catch below.
-                CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DataMigration, EScanSource.PreCheck).GetAwaiter();
+                // Waited for, so a failure inside it reaches the catch below.
+                CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DataMigration, EScanSource.PreCheck).GetAwaiter().GetResult();
 
                 // Only a stop started from this client gets a reply; the source is then switched
                 // so a repeated acknowledgement sends no second reply.

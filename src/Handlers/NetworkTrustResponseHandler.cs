@@ -72,6 +72,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             catch (Exception ex)
             {
                 Logger.Error($"Unable to process PreCheck->NetworkTrust Response command:{ex.Message}");
+                DataMigrationErrorsUtility.HandleCDMException();
             }
 
         }

@@ -223,9 +223,9 @@ public class NetworkStatusHandler : BaseHandler
                 responseData.LanName = DataMigrationInfo.NetworkBatteryStatusDetails.LanName;
                 responseData.LanType = DataMigrationInfo.NetworkBatteryStatusDetails.LanType;
             }
-            // With no Wi-Fi name, the LAN name becomes the network name, even when that is empty.
-            // UpdateNetworkName later keeps the earlier name when both are empty.
-            if (string.IsNullOrEmpty(DataMigrationInfo.NetworkBatteryStatusDetails.WifiName))
+            // With no Wi-Fi name, the LAN name becomes the network name; when both are empty the
+            // earlier name is kept, as UpdateNetworkName does.
+            if (string.IsNullOrEmpty(DataMigrationInfo.NetworkBatteryStatusDetails.WifiName) && !string.IsNullOrEmpty(DataMigrationInfo.NetworkBatteryStatusDetails.LanName))
             {
                 DataMigrationInfo.NetworkName = DataMigrationInfo.NetworkBatteryStatusDetails.LanName;
             }
