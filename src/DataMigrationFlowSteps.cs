@@ -2,7 +2,6 @@ using Torritix.DordeTor.Client.Diagnostics;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.Plugin.DataMigration;
 using System.Collections.Generic;
-using System.Runtime.ConstrainedExecution;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration
 {

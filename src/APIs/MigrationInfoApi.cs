@@ -9,8 +9,6 @@ using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DataMigration.EnumUtilities;
 using System;
 using System.Runtime.Versioning;
-using DomainCollections = System.Collections.Generic;
-using LogFactory = Torritix.DordeTor.Client.Logger.LogManager;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
 {
@@ -21,7 +19,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
     [SupportedOSPlatform("windows")]
     public class MigrationInfoApi : BaseHandler
     {
-        private readonly ILogger Logger = LogFactory.GetLogger(typeof(MigrationInfoApi));
+        private readonly ILogger Logger = LogManager.GetLogger(typeof(MigrationInfoApi));
 
         public readonly IFlowManager FlowManager;
 

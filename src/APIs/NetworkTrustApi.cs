@@ -7,8 +7,6 @@ using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DataMigration.EnumUtilities;
 using System;
 using System.Runtime.Versioning;
-using DomainCollections = System.Collections.Generic;
-using LogFactory = Torritix.DordeTor.Client.Logger.LogManager;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
 {
@@ -19,7 +17,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
     [SupportedOSPlatform("windows")]
     public class NetworkTrustApi : BaseHandler
     {
-        private readonly ILogger Logger = LogFactory.GetLogger(typeof(NetworkTrustApi));
+        private readonly ILogger Logger = LogManager.GetLogger(typeof(NetworkTrustApi));
 
         public readonly IDataMigrationErrorsUtility DataMigrationErrorsUtility;
 

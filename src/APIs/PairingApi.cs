@@ -8,8 +8,6 @@ using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DataMigration.EnumUtilities;
 using System;
 using System.Runtime.Versioning;
-using DomainCollections = System.Collections.Generic;
-using LogFactory = Torritix.DordeTor.Client.Logger.LogManager;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
 {
@@ -20,7 +18,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
     [SupportedOSPlatform("Windows")]
     public class PairingApi : BaseHandler
     {
-        private readonly ILogger Logger = LogFactory.GetLogger(typeof(PairingApi));
+        private readonly ILogger Logger = LogManager.GetLogger(typeof(PairingApi));
 
         public readonly IFlowManager FlowManager;
 

@@ -9,8 +9,7 @@ using Torritix.DordeTor.Client.DataMigration.EnumUtilities;
 using System;
 using System.Linq;
 using System.Runtime.Versioning;
-using DomainCollections = System.Collections.Generic;
-using LogFactory = Torritix.DordeTor.Client.Logger.LogManager;
+using System.Collections.Generic;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
 {
@@ -21,7 +20,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
     [SupportedOSPlatform("windows")]
     public class PreCheckApi : BaseHandler
     {
-        private readonly ILogger Logger = LogFactory.GetLogger(typeof(PreCheckApi));
+        private readonly ILogger Logger = LogManager.GetLogger(typeof(PreCheckApi));
 
         public readonly IDataMigrationErrorsUtility DataMigrationErrorsUtility;
         public readonly IDataMigrationPreCheckApi DataMigrationPreCheckApi;
@@ -167,7 +166,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
                 // If there are no pre-check details, an empty instance is used so the list can be
                 // read without a null check.
                 PreCheckDetails preCheckDetails = DataMigrationInfo.PreCheckDetails != null && !string.IsNullOrEmpty(DataMigrationInfo.PreCheckDetails.ToString()) ? DataMigrationInfo.PreCheckDetails : new PreCheckDetails();
-                DomainCollections.List<string> preCheckApplicationList = preCheckDetails.ApplicationsList;
+                List<string> preCheckApplicationList = preCheckDetails.ApplicationsList;
                 // Nothing is sent when there are no applications to close.
                 if (preCheckApplicationList.Count > 0)
                 {

@@ -8,8 +8,6 @@ using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DataMigration.EnumUtilities;
 using System;
 using System.Runtime.Versioning;
-using DomainCollections = System.Collections.Generic;
-using LogFactory = Torritix.DordeTor.Client.Logger.LogManager;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
 {
@@ -19,7 +17,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
     [SupportedOSPlatform("windows")]
     public class ViewSummaryApi : BaseHandler
     {
-        private readonly ILogger Logger = LogFactory.GetLogger(typeof(ViewSummaryApi));
+        private readonly ILogger Logger = LogManager.GetLogger(typeof(ViewSummaryApi));
 
         public readonly IFlowManager flowManager;
         /// <summary>

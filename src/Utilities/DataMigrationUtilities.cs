@@ -7,7 +7,6 @@ using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DomainModel.DataMigration;
 using Torritix.DordeTor.Client.DomainModel.MigrationReportSummary;
 using Torritix.DordeTor.Client.Logger;
-using DCFConstants = Torritix.DordeTor.Client.Plugin.DataMigration.Helper.DataMigrationConstants;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utilities
 {
