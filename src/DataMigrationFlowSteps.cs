@@ -1,6 +1,6 @@
 using Torritix.DordeTor.Client.Diagnostics;
 using Torritix.DordeTor.Client.DomainModel;
-using Torritix.DordeTor.Client.Plugin.DataMigration;
+using Torritix.DordeTor.Client.Plugin.DataMigration.Helper;
 using System.Collections.Generic;
 
 namespace Torritix.DordeTor.Client.Plugin.DataMigration
@@ -29,7 +29,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 120));
+            }, DataMigrationConstants.CDMInitTimeOut));
             // Step names and commands come from enum ToString, so renaming an enum member changes
             // the string that is sent.
             items.Add(new FlowStep(ECdmFlowSteps.PreCheck.ToString(), new BaseCommand
@@ -40,7 +40,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 3600));
+            }, DataMigrationConstants.CDMTimeOut));
             items.Add(new FlowStep(ECdmFlowSteps.Pairing.ToString(), new BaseCommand
             {
                 MessageId = "DataMigrationFlow",
@@ -49,7 +49,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 3600));
+            }, DataMigrationConstants.CDMTimeOut));
             items.Add(new FlowStep(ECdmFlowSteps.Compatibility.ToString(), new BaseCommand
             {
                 MessageId = "DataMigrationFlow",
@@ -58,7 +58,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 3600));
+            }, DataMigrationConstants.CDMTimeOut));
 
             // Migration info runs before the extended precheck, so moving these two changes what
             // the user sees first.
@@ -70,7 +70,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 3600));
+            }, DataMigrationConstants.CDMTimeOut));
             items.Add(new FlowStep(ECdmFlowSteps.PreCheckExtendedUI.ToString(), new BaseCommand
             {
                 MessageId = "DataMigrationFlow",
@@ -79,7 +79,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 3600));
+            }, DataMigrationConstants.CDMTimeOut));
             // The migration step carries 300, far below the 3600 given to the interactive steps
             // around it; keep it equal to the retry flow's value.
             items.Add(new FlowStep(ECdmFlowSteps.Migration.ToString(), new BaseCommand
@@ -90,7 +90,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 300));
+            }, DataMigrationConstants.CDMMigrationStatusTimeOut));
             items.Add(new FlowStep(ECdmFlowSteps.ViewSummary.ToString(), new BaseCommand
             {
                 MessageId = "DataMigrationFlow",
@@ -99,7 +99,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 3600));
+            }, DataMigrationConstants.CDMTimeOut));
             return items;
         }
 
@@ -118,7 +118,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 300));
+            }, DataMigrationConstants.CDMMigrationStatusTimeOut));
             items.Add(new FlowStep(ECdmFlowSteps.ViewSummary.ToString(), new BaseCommand
             {
                 MessageId = "DataMigrationFlow",
@@ -127,7 +127,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                             {
 
                             }
-            }, 3600));
+            }, DataMigrationConstants.CDMTimeOut));
             return items;
         }
     }

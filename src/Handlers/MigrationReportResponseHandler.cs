@@ -227,7 +227,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 viewSummaryInfoDetails.OsLocale = CultureInfo.CurrentUICulture.Name;
                 // UTC, as the field name says. Invariant culture keeps the digits and separators
                 // fixed.
-                viewSummaryInfoDetails.Date_UTC = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                viewSummaryInfoDetails.Date_UTC = DateTime.UtcNow.ToString(DataMigrationConstants.UtcTimeStampFormat, CultureInfo.InvariantCulture);
                 viewSummaryInfoDetails.AverageTransferSpeedInKbps = ConvertTrensferSpeedUnitToKbps(DataMigrationInfo.AverageTransferSpeed);
                 viewSummaryInfoDetails.TotalFilesCopied = Convert.ToInt32(commonFiles.SuccessFileCount);
                 viewSummaryInfoDetails.TotalDataTransferredInMB = ConvertBytesToMegabytes(commonFiles.DataTransferredInBytes);
@@ -343,7 +343,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
 
                 // Microsecond timestamp in the name keeps repeated runs on the same device from
                 // overwriting earlier files.
-                string fileName = $"Survey_{viewSummaryInfoDetails.ServiceTag}_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-ffffff", CultureInfo.InvariantCulture)}.json";
+                string fileName = $"Survey_{viewSummaryInfoDetails.ServiceTag}_{DateTime.Now.ToString(DataMigrationConstants.FileTimeStampForClickFeed, CultureInfo.InvariantCulture)}.json";
 
                 var createRequestResponse = CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 

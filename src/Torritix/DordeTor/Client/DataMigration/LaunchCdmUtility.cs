@@ -3,6 +3,7 @@ using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.Logger;
 using Torritix.DordeTor.Client.MessageRouter;
 using Torritix.DordeTor.Client.Plugin.DataMigration;
+using Torritix.DordeTor.Client.Plugin.DataMigration.Helper;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Utilities;
 using Torritix.DordeTor.Client.SecurityHelper;
 using Torritix.DordeTor.Client.ServiceRegistry;
@@ -96,8 +97,8 @@ namespace Torritix.DordeTor.Client.DataMigration
                 Logger.Info("Launching CDM process started");
                 // A null store from the plugin resolver raises an exception here, which the outer
                 // catch turns into a false result.
-                string cdmpath = Path.Combine((await centralDataStore.GetInstallDetailsAsync()).InstallDir, "CDM");
-                string cdmPath = Path.Combine(cdmpath, "TorritixDataManager.exe");
+                string cdmpath = Path.Combine((await centralDataStore.GetInstallDetailsAsync()).InstallDir, DataMigrationConstants.CDMDIRNAME);
+                string cdmPath = Path.Combine(cdmpath, DataMigrationConstants.CDMEXENAME + ".exe");
                 Logger.Debug("CDM Process Path: " + cdmPath);
                 if (File.Exists(cdmPath))
                 {
@@ -170,7 +171,7 @@ namespace Torritix.DordeTor.Client.DataMigration
             try
             {
                 centralDataStore = PluginResolver.GetExternalPlugin(DataMigrationPlugin.CDMAgent, typeof(ICentralDataStore), EServiceType.Plugin) as ICentralDataStore;
-                Process[] cdmProcessList = Process.GetProcessesByName("TorritixDataManager");
+                Process[] cdmProcessList = Process.GetProcessesByName(DataMigrationConstants.CDMEXENAME);
                 // Returning early when no process has the name avoids the store lookup entirely.
                 if (cdmProcessList.Length == 0)
                 {
@@ -178,7 +179,7 @@ namespace Torritix.DordeTor.Client.DataMigration
                 }
                 installDetails = await centralDataStore.GetInstallDetailsAsync();
                 // The same path the launch uses: the CDM folder inside the install folder.
-                string cdmInstallDirPath = Path.Combine(installDetails.InstallDir, Path.Combine("CDM", "TorritixDataManager.exe"));
+                string cdmInstallDirPath = Path.Combine(installDetails.InstallDir, Path.Combine(DataMigrationConstants.CDMDIRNAME, DataMigrationConstants.CDMEXENAME + ".exe"));
                 // Only an instance whose executable path matches the expected location counts as
                 // running; a process with the same name elsewhere does not, and
                 // ReadProcessMemory-style access errors on MainModule fall to the catch and give

@@ -7,6 +7,7 @@ using Torritix.DordeTor.Client.Logger;
 using Torritix.DordeTor.Client.MessageRouter;
 using Torritix.DordeTor.Client.MessageRouter.Handler;
 using Torritix.DordeTor.Client.Plugin.DataMigration;
+using Torritix.DordeTor.Client.Plugin.DataMigration.Helper;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Interfaces;
 using Torritix.DordeTor.Client.Plugin.DataMigration.Utilities;
 using Torritix.DordeTor.Client.Utilities.Contracts;
@@ -181,7 +182,7 @@ namespace Torritix.DordeTor.Client.DataMigration.APIs
                 else if (!LaunchCDMApi.LaunchCDMProcessAsync().ConfigureAwait(false).GetAwaiter().GetResult())
                 {
                     FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.MarkupError.ToString());
-                    Logger.Error(string.Format("Error: Failed to launch the {0} EXE, redirecting to error page", "TorritixDataManager"));
+                    Logger.Error(string.Format("Error: Failed to launch the {0} EXE, redirecting to error page", DataMigrationConstants.CDMEXENAME));
                 }
             }
             catch (Exception ex)
