@@ -685,9 +685,8 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
             // always true.
             return Task.Run(() =>
             {
-                bool ignoreBatteryNetworkEventsSet = true;
-                DataMigrationInfo.IgnoreBatteryNetworkEvents = ignoreBatteryNetworkEventsSet;
-                return ignoreBatteryNetworkEventsSet;
+                DataMigrationInfo.IgnoreBatteryNetworkEvents = true;
+                return true;
             });
         }
 
@@ -697,11 +696,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
         /// <returns></returns>
         public Task<DomainModel.DataMigration.CompatibilityStatusDetails> FetchCompatibilityStatusDetailsAsync()
         {
-            return Task.Run(() =>
-            {
-                DomainModel.DataMigration.CompatibilityStatusDetails compatibilityStatusDetails = DataMigrationInfo.CompatibilityStatusDetails;
-                return compatibilityStatusDetails;
-            });
+            return Task.Run(() => DataMigrationInfo.CompatibilityStatusDetails);
 
         }
 
@@ -1094,7 +1089,6 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
         /// This method is used to terminate DataMigration.
         /// </summary>
         /// <returns></returns>
-#pragma warning disable 1998
         public Task TerminateDataMigrationAsync()
         {
             try
@@ -1122,7 +1116,6 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration
                 });
             }
         }
-#pragma warning restore 1998
 
         /// <summary>
         /// Removes the current UI migration app state in the CDS. The call is started and not

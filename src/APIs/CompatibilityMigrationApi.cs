@@ -33,7 +33,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
             {
                 // Enum.Parse ignores case and throws on unknown commands, which are then logged.
                 // Any other known command is ignored.
-                if ((ECdmFlowCommand)Enum.Parse(typeof(ECdmFlowCommand), message.Command, true) == ECdmFlowCommand.SendCompatibilty)
+                if (Enum.Parse<ECdmFlowCommand>(message.Command, true) == ECdmFlowCommand.SendCompatibilty)
                 {
                     SendCompatibilityToCdm();
                 }

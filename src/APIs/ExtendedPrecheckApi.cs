@@ -27,7 +27,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             // Parsing runs outside the try, so an unknown command name throws ArgumentException to
             // the caller instead of being logged here. Matching ignores case.
-            ECdmFlowCommand flowstep = (ECdmFlowCommand)Enum.Parse(typeof(ECdmFlowCommand), message.Command, true);
+            ECdmFlowCommand flowstep = Enum.Parse<ECdmFlowCommand>(message.Command, true);
             try
             {
                 // Only these two commands are acted on; any other parsed command is silently
@@ -88,10 +88,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
             // Failures here are logged only; no error is forwarded to the UI.
             try
             {
-                BaseCommand command = new BaseCommand();
-                command.Command = CdmCommandTable.PreCheckCloseApplicationsHandler.Command;
-                command.MessageId = CdmCommandTable.PreCheckCloseApplicationsHandler.MessageID;
-                BaseModel BaseModelReponseToCdm = DataMigrationHelper.FormBaseModelReponseToCdm(command.MessageId, command.Command);
+                BaseModel BaseModelReponseToCdm = DataMigrationHelper.FormBaseModelReponseToCdm(CdmCommandTable.PreCheckCloseApplicationsHandler.MessageID, CdmCommandTable.PreCheckCloseApplicationsHandler.Command);
                 // Add throws on a duplicate key, so these keys must not already be set by
                 // FormBaseModelReponseToCdm.
                 BaseModelReponseToCdm.MessageHeader.Message.Add(ECdmRequestMessage.ComponentName.ToString(), DataMigrationInfo.Component);
@@ -114,10 +111,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             // There is no try here, so exceptions propagate to the catch in
             // SendCloseApplicationRequestToCdm.
-            BaseCommand commandCloseApplication = new BaseCommand();
-            commandCloseApplication.MessageId = CdmCommandTable.ExtendedPrecheckHandler.MessageID;
-            commandCloseApplication.Command = CdmCommandTable.ExtendedPrecheckHandler.Command;
-            BaseModel BaseModelReponseToCdm = DataMigrationHelper.FormBaseModelReponseToCdm(commandCloseApplication.MessageId, commandCloseApplication.Command);
+            BaseModel BaseModelReponseToCdm = DataMigrationHelper.FormBaseModelReponseToCdm(CdmCommandTable.ExtendedPrecheckHandler.MessageID, CdmCommandTable.ExtendedPrecheckHandler.Command);
             // The userSettings key is only present when settings were supplied; a null value is
             // never sent.
             if (userSettings != null)
@@ -142,8 +136,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         /// <param name="message"></param>
         private void SendInstallApplicationMessagetoCDM(BaseCommand message)
         {
-            List<MigrationReportSummary.UserSettings> userSettings;
-            userSettings = (List<MigrationReportSummary.UserSettings>)message.Parameters.Find(x => x.Key == ECdmMigrationDetails.UserSettings.ToString()).Value;
+            List<MigrationReportSummary.UserSettings> userSettings = (List<MigrationReportSummary.UserSettings>)message.Parameters.Find(x => x.Key == ECdmMigrationDetails.UserSettings.ToString()).Value;
             // A null value keeps the settings previously stored in DataMigrationInfo.
             if (userSettings != null)
             {

@@ -39,7 +39,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
             {
                 // Parsing is inside the try, so an unknown command name is logged with its
                 // MessageId instead of being thrown.
-                ECdmFlowCommand flowstep = (ECdmFlowCommand)Enum.Parse(typeof(ECdmFlowCommand), message.Command, true);
+                ECdmFlowCommand flowstep = Enum.Parse<ECdmFlowCommand>(message.Command, true);
 
                 // Commands other than these four are ignored.
                 switch (flowstep)

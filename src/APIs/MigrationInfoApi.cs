@@ -40,7 +40,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
             {
                 // Enum.Parse is case-insensitive here, but a command with no matching
                 // ECdmFlowCommand member throws, and the catch below only logs it.
-                switch ((ECdmFlowCommand)Enum.Parse(typeof(ECdmFlowCommand), message.Command, true))
+                switch (Enum.Parse<ECdmFlowCommand>(message.Command, true))
                 {
                     case ECdmFlowCommand.SendMigrationInfo:
                         // Despite its name, this sends nothing and only marks the current flow

@@ -31,7 +31,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             try
             {
-                switch ((ECdmFlowCommand)Enum.Parse(typeof(ECdmFlowCommand), message.Command, true))
+                switch (Enum.Parse<ECdmFlowCommand>(message.Command, true))
                 {
                     case ECdmFlowCommand.VerificationCodeRequest:
                         {
@@ -77,7 +77,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         /// </summary>
         private void SendVerificationCodeRequestToCdm()
         {
-            if (Convert.ToBoolean(DataMigrationInfo.PreCheckDetails.IsPreCheckSuccess))
+            if (DataMigrationInfo.PreCheckDetails.IsPreCheckSuccess)
             {
                 if (!DataMigrationInfo.IsPreCheckCancelledInUI)
                 {

@@ -38,7 +38,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             try
             {
-                switch ((ECdmFlowCommand)Enum.Parse(typeof(ECdmFlowCommand), message.Command, true))
+                switch (Enum.Parse<ECdmFlowCommand>(message.Command, true))
                 {
                     case ECdmFlowCommand.SendCloseApplicationResponse:
                         SendCloseApplicationResponseToCdm();
@@ -113,11 +113,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             try
             {
-                PreCheckDetails preCheckDetails = null;
-                if (DataMigrationInfo.PreCheckDetails != null)
-                {
-                    preCheckDetails = DataMigrationInfo.PreCheckDetails;
-                }
+                PreCheckDetails preCheckDetails = DataMigrationInfo.PreCheckDetails;
                 if (preCheckDetails != null && preCheckDetails.PreCheckErrorList != null && preCheckDetails.PreCheckErrorList.Count > 0)
                 {
                     preCheckDetails.PreCheckErrorList.Clear();

@@ -35,7 +35,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.APIs
         {
             try
             {
-                switch ((ECdmFlowCommand)Enum.Parse(typeof(ECdmFlowCommand), message.Command, true))
+                switch (Enum.Parse<ECdmFlowCommand>(message.Command, true))
                 {
                     case ECdmFlowCommand.ViewSummaryReport:
                         ViewSummaryReport();

@@ -29,28 +29,27 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utility
             {
                 // Enum.Parse throws when ErrorCategory is null or not a category name. Matching
                 // ignores case, so "errlocaleincompat" maps to ErrLocaleIncompat.
-                var value = System.Enum.Parse(typeof(DomainModel.ECdmErrorCategory), item.ErrorCategory, true);
-                if (value is DomainModel.ECdmErrorCategory)
-                    switch ((DomainModel.ECdmErrorCategory)value)
-                    {
+                var value = System.Enum.Parse<DomainModel.ECdmErrorCategory>(item.ErrorCategory, true);
+                switch (value)
+                {
 
-                        // Only locale and user-name categories fill the response; any other parsed
-                        // category leaves it as it was.
-                        case DomainModel.ECdmErrorCategory.ErrLocaleIncompat:
-                            compatibilityMigrationResponseData.ErrorType = DomainModel.EErrorType.INCOMPATIBLE.ToString();
-                            compatibilityMigrationResponseData.ErrorCategory = DomainModel.ECdmErrorCategory.ErrLocaleIncompat.ToString();
-                            compatibilityMigrationResponseData.DisplayErrorCode = displayErrorCodeForLocale;
-                            break;
-                        // A user-name mismatch asks for user action rather than blocking, so both
-                        // profile display names are passed on for the user to choose between.
-                        case DomainModel.ECdmErrorCategory.ErrUserNameIncompat:
-                            compatibilityMigrationResponseData.ErrorType = DomainModel.EErrorType.REQUESTUSERACTION.ToString();
-                            compatibilityMigrationResponseData.ErrorCategory = DomainModel.ECdmErrorCategory.ErrUserNameIncompat.ToString();
-                            compatibilityMigrationResponseData.DisplayErrorCode = dispalyErrorCodeForProfile;
-                            compatibilityMigrationResponseData.OldPCProfile = item.OldPCUserDisplayName;
-                            compatibilityMigrationResponseData.NewPCProfile = item.NewPCUserDisplayName;
-                            break;
-                    }
+                    // Only locale and user-name categories fill the response; any other parsed
+                    // category leaves it as it was.
+                    case DomainModel.ECdmErrorCategory.ErrLocaleIncompat:
+                        compatibilityMigrationResponseData.ErrorType = DomainModel.EErrorType.INCOMPATIBLE.ToString();
+                        compatibilityMigrationResponseData.ErrorCategory = DomainModel.ECdmErrorCategory.ErrLocaleIncompat.ToString();
+                        compatibilityMigrationResponseData.DisplayErrorCode = displayErrorCodeForLocale;
+                        break;
+                    // A user-name mismatch asks for user action rather than blocking, so both
+                    // profile display names are passed on for the user to choose between.
+                    case DomainModel.ECdmErrorCategory.ErrUserNameIncompat:
+                        compatibilityMigrationResponseData.ErrorType = DomainModel.EErrorType.REQUESTUSERACTION.ToString();
+                        compatibilityMigrationResponseData.ErrorCategory = DomainModel.ECdmErrorCategory.ErrUserNameIncompat.ToString();
+                        compatibilityMigrationResponseData.DisplayErrorCode = dispalyErrorCodeForProfile;
+                        compatibilityMigrationResponseData.OldPCProfile = item.OldPCUserDisplayName;
+                        compatibilityMigrationResponseData.NewPCProfile = item.NewPCUserDisplayName;
+                        break;
+                }
             }
             // The same instance that was passed in is updated and returned, not a copy.
             return compatibilityMigrationResponseData;

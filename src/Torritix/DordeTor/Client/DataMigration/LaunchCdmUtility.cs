@@ -166,18 +166,16 @@ namespace Torritix.DordeTor.Client.DataMigration
         /// </summary>
         public async Task<bool> IsCDMEXERunningAsync()
         {
-            ICentralDataStore centralDataStore = null;
-            InstallDetails installDetails = null;
             try
             {
-                centralDataStore = PluginResolver.GetExternalPlugin(DataMigrationPlugin.CDMAgent, typeof(ICentralDataStore), EServiceType.Plugin) as ICentralDataStore;
+                ICentralDataStore centralDataStore = PluginResolver.GetExternalPlugin(DataMigrationPlugin.CDMAgent, typeof(ICentralDataStore), EServiceType.Plugin) as ICentralDataStore;
                 Process[] cdmProcessList = Process.GetProcessesByName(DataMigrationConstants.CDMEXENAME);
                 // Returning early when no process has the name avoids the store lookup entirely.
                 if (cdmProcessList.Length == 0)
                 {
                     return false;
                 }
-                installDetails = await centralDataStore.GetInstallDetailsAsync();
+                InstallDetails installDetails = await centralDataStore.GetInstallDetailsAsync();
                 // The same path the launch uses: the CDM folder inside the install folder.
                 string cdmInstallDirPath = Path.Combine(installDetails.InstallDir, Path.Combine(DataMigrationConstants.CDMDIRNAME, DataMigrationConstants.CDMEXENAME + ".exe"));
                 // Only an instance whose executable path matches the expected location counts as

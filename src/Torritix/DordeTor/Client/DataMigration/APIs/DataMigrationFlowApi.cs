@@ -363,7 +363,7 @@ namespace Torritix.DordeTor.Client.DataMigration.APIs
             catch (Exception ex)
             {
                 DataMigrationErrorsUtility.HandleCDMException(); FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.ExternalError.ToString());
-                Logger.Error(("Install applications for ExtendedPrecehck by CDM failed: " + ex.Message));
+                Logger.Error("Install applications for ExtendedPrecehck by CDM failed: " + ex.Message);
             }
         }
     }
