@@ -143,7 +143,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
         /// <param name="compatibilityMigrationResponseCDM"></param>
         private CompatibilityStatusDetails GetCompatibilityErrorDetails(CompatibilityMigrationResponseCdm compatibilityMigrationResponseCDM)
         {
-            int priorityConstant = 0;
+            int priorityNo = 0;
             // The shared details object is changed in place and a fresh error list is built, so
             // earlier errors do not carry over.
             CompatibilityStatusDetails compatibilityStatusDetails = DataMigrationInfo.CompatibilityStatusDetails;
@@ -156,14 +156,14 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 // Priority numbers start at 1 in the order the checks are found: a locale mismatch
                 // gets 1 and the profile mismatch gets 2, or the profile mismatch gets 1 when it
                 // is the only one.
-                priorityConstant++;
+                priorityNo++;
                 Logger.Error("Locale mismatch found between Source and Target PC - OldPCLocale is : " + compatibilityMigrationResponseCDM.LocaleCompatibility.OldPCLocale + " , NewPCLocale is : " + compatibilityMigrationResponseCDM.LocaleCompatibility.NewPCLocale);
                 compatibilityStatusDetails.CompatibilityErrorList.Add(new CompatibilityErrorList()
                 {
                     NewPC = compatibilityMigrationResponseCDM.NewPC,
                     ErrorCategory = ECdmErrorCategory.ErrLocaleIncompat.ToString(),
                     ErrorType = EErrorType.SourceDestConflict,
-                    PriorityNo = priorityConstant,
+                    PriorityNo = priorityNo,
                     DisplayStatus = ECdmDisplayStatus.Show,
                     FailureCode = compatibilityMigrationResponseCDM.LocaleCompatibility.FailureCode,
                     OldPCLocale = compatibilityMigrationResponseCDM.LocaleCompatibility.OldPCLocale,
@@ -172,35 +172,35 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             }
             if (!SADataMigrationUtilities.CheckProfileCompatibility(compatibilityMigrationResponseCDM))
             {
-                priorityConstant++;
+                priorityNo++;
                 Logger.Info("Profile mismatch found between Source and Target PC");
                 // Only the logged-in account on each PC is used to supply the display names.
                 UserAccounts Profile = compatibilityMigrationResponseCDM.ProfileCompatibility?.OldPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
                 UserAccounts NewProfile = compatibilityMigrationResponseCDM.ProfileCompatibility?.NewPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
                 // When there is no logged-in account, the default objects stay in place and give
                 // their default DisplayName.
-                UserAccounts role = new();
-                UserAccounts newrole = new();
+                UserAccounts oldPCAccount = new();
+                UserAccounts newPCAccount = new();
 
                 if (Profile != null && Profile.LoggedInUser)
                 {
-                    role = compatibilityMigrationResponseCDM.ProfileCompatibility.OldPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
+                    oldPCAccount = compatibilityMigrationResponseCDM.ProfileCompatibility.OldPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
                 }
 
                 if (NewProfile != null && NewProfile.LoggedInUser)
                 {
-                    newrole = compatibilityMigrationResponseCDM.ProfileCompatibility.NewPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
+                    newPCAccount = compatibilityMigrationResponseCDM.ProfileCompatibility.NewPCUserAccounts.FirstOrDefault(i => i.LoggedInUser == true);
                 }
                 compatibilityStatusDetails.CompatibilityErrorList.Add(new CompatibilityErrorList()
                 {
                     NewPC = compatibilityMigrationResponseCDM.NewPC,
                     ErrorCategory = ECdmErrorCategory.ErrUserNameIncompat.ToString(),
                     ErrorType = EErrorType.ErrorDialog,
-                    PriorityNo = priorityConstant,
+                    PriorityNo = priorityNo,
                     DisplayStatus = ECdmDisplayStatus.Show,
                     FailureCode = compatibilityMigrationResponseCDM.ProfileCompatibility?.FailureCode,
-                    OldPCUserDisplayName = (role != null) ? role.DisplayName : string.Empty,
-                    NewPCUserDisplayName = (newrole != null) ? newrole.DisplayName : string.Empty,
+                    OldPCUserDisplayName = (oldPCAccount != null) ? oldPCAccount.DisplayName : string.Empty,
+                    NewPCUserDisplayName = (newPCAccount != null) ? newPCAccount.DisplayName : string.Empty,
                 });
             }
             return compatibilityStatusDetails;

@@ -140,10 +140,10 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             // The picture and profile name come from the logged-in user info stored in shared
             // state, not from this message's LoggedInUserInfo field. The picture is sent to the UI
             // as Base64 text instead of a file path.
-            var convertBase64 = ImageUtility.ImageToBase64String(DataMigrationInfo.LoggedUserInfoResults.AccountPicture);
+            var accountPictureBase64 = ImageUtility.ImageToBase64String(DataMigrationInfo.LoggedUserInfoResults.AccountPicture);
             LoggedInUserInfoData loggedInUserInfoData= new LoggedInUserInfoData
             {
-                AccountPicture = convertBase64,
+                AccountPicture = accountPictureBase64,
                 ProfileName = DataMigrationInfo.LoggedUserInfoResults.ProfileName
             };
 
@@ -157,12 +157,12 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
 
             // This looks up the pending request waiting for the details. When there is none, the
             // key is null.
-            RequestDetails request2 = DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.MigrationInfoDetails)).Key;
+            RequestDetails pendingRequest = DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.MigrationInfoDetails)).Key;
 
             MessageResponse messageResponse = new MessageResponse();
             messageResponse.ErrorDetails = null;
             messageResponse.Progress = 100;
-            messageResponse.RequestDetails = new System.Collections.Generic.List<RequestDetails>() { request2 };
+            messageResponse.RequestDetails = new System.Collections.Generic.List<RequestDetails>() { pendingRequest };
             messageResponse.ResponseData = migrationDetails;
 
             MessageRouter.SendMessageToInternalClient(messageResponse);

@@ -112,18 +112,18 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                     // Processing then still continues below.
                     if (Convert.ToInt32(errorDetails.ErrorNumber)==2606 || Convert.ToInt32(errorDetails.ErrorNumber)==2957)
                     {
-                        FolderTreeDetailsList deserializedResponse = new FolderTreeDetailsList();
-                        deserializedResponse.FailureCode = errorDetails.ErrorNumber;
-                        deserializedResponse.Description = errorDetails.Description;
-                        deserializedResponse.ErrorCategory = ECdmErrorCategory.GetSpaceInformation.ToString();
-                        RequestDetails request2 = DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.MigrationInfoFolderTreeDetailsResponse)).Key;
+                        FolderTreeDetailsList folderTreeFailure = new FolderTreeDetailsList();
+                        folderTreeFailure.FailureCode = errorDetails.ErrorNumber;
+                        folderTreeFailure.Description = errorDetails.Description;
+                        folderTreeFailure.ErrorCategory = ECdmErrorCategory.GetSpaceInformation.ToString();
+                        RequestDetails pendingRequest = DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.MigrationInfoFolderTreeDetailsResponse)).Key;
 
-                        MessageResponse messageResponse2 = new MessageResponse();
-                        messageResponse2.ErrorDetails = null;
-                        messageResponse2.Progress = 100;
-                        messageResponse2.RequestDetails = new System.Collections.Generic.List<RequestDetails>() { request2 };
-                        messageResponse2.ResponseData = deserializedResponse;
-                        MessageRouter.SendMessageToInternalClient(messageResponse2);
+                        MessageResponse failureMessageResponse = new MessageResponse();
+                        failureMessageResponse.ErrorDetails = null;
+                        failureMessageResponse.Progress = 100;
+                        failureMessageResponse.RequestDetails = new System.Collections.Generic.List<RequestDetails>() { pendingRequest };
+                        failureMessageResponse.ResponseData = folderTreeFailure;
+                        MessageRouter.SendMessageToInternalClient(failureMessageResponse);
                     }
                     // Error 2952 is treated as processed. The general error handler is then
                     // bypassed, and the folder list, if present, is forwarded as usual.
@@ -139,12 +139,12 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 {
                     return;
                 }
-                FolderTreeDetailsList deserializedResponse1 = new FolderTreeDetailsList();
+                FolderTreeDetailsList folderTreeDetailsList = new FolderTreeDetailsList();
                 // When the list key is absent, FolderTreeDetails is left unset, and the response
                 // is still sent with no folders.
                 if (message.MessageHeader.Message.ContainsKey(ECdmRequestMessage.FolderTreeDetailsList.ToString()))
                 {
-                    deserializedResponse1.FolderTreeDetails = JsonSerializer.Deserialize<List<FolderTreeDetailsData>>(message.MessageHeader.Message[ECdmRequestMessage.FolderTreeDetailsList.ToString()].ToString(), options);
+                    folderTreeDetailsList.FolderTreeDetails = JsonSerializer.Deserialize<List<FolderTreeDetailsData>>(message.MessageHeader.Message[ECdmRequestMessage.FolderTreeDetailsList.ToString()].ToString(), options);
                 }
                 RequestDetails request = DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.MigrationInfoFolderTreeDetailsResponse)).Key;
 
@@ -152,7 +152,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 messageResponse.ErrorDetails = null;
                 messageResponse.Progress = 100;
                 messageResponse.RequestDetails = new System.Collections.Generic.List<RequestDetails>() { request };
-                messageResponse.ResponseData = deserializedResponse1;
+                messageResponse.ResponseData = folderTreeDetailsList;
                 MessageRouter.SendMessageToInternalClient(messageResponse);
             }
             catch (Exception ex)

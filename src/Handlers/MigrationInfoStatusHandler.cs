@@ -57,7 +57,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 {
                     DataMigrationInfo.CdmJobID = message.MessageHeader.Message[ECdmRequestMessage.JobId.ToString()].ToString();
                 }
-                double Value = Convert.ToDouble(GetDictonaryValue(message.MessageHeader.Progress, "CurrValue"));
+                double currentValue = Convert.ToDouble(GetDictonaryValue(message.MessageHeader.Progress, "CurrValue"));
                 // With no in-progress entry waiting on MigrationInfoStatus, FirstOrDefault gives
                 // the default pair and the request list carries that default key.
                 var request = DataMigrationHelper.MigrationInProgress.FirstOrDefault(x => x.Value.Contains(ERequestType.MigrationInfoStatus)).Key;
@@ -65,7 +65,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 migrationInfoResponse.ErrorDetails = null;
                 // Convert.ToInt32 rounds half to even, so a CurrValue of 42.5 is sent as 42 and
                 // 43.5 as 44.
-                migrationInfoResponse.Progress = Convert.ToInt32(Value);
+                migrationInfoResponse.Progress = Convert.ToInt32(currentValue);
                 migrationInfoResponse.RequestDetails = new List<RequestDetails>() { request };
                 migrationInfoResponse.ResponseData = null;
                 MessageRouter.SendMessageToInternalClient(migrationInfoResponse);

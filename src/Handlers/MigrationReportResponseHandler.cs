@@ -266,15 +266,15 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             var commonFiles = JsonSerializer.Deserialize<CommonFolder>(request.MessageHeader.Message[ECdmRequestMessage.CommonFolder.ToString()].ToString());
             if (userSettingsDetails.SkippedSettingsCount == 0 && commonFiles.SkippedFileCount == 0 && DataMigrationInfo.CurrentMigrationState == ECdmReqMsg.MigrationCompleted)
             {
-                BaseModel cniRequest = DataMigrationErrorsUtility.GenerateStopResponeToCdm();
-                MessageRouter.SendMessageToExternalClient(cniRequest);
+                BaseModel stopRequest = DataMigrationErrorsUtility.GenerateStopResponeToCdm();
+                MessageRouter.SendMessageToExternalClient(stopRequest);
                 Logger.Debug($"Successfully send stop migration to CDM when there is no skipped file and migration is completed");
             }
 
             if (DataMigrationInfo.CurrentMigrationState == ECdmReqMsg.MigrationFailed)
             {
-                BaseModel cniRequest = DataMigrationErrorsUtility.GenerateStopResponeToCdm();
-                MessageRouter.SendMessageToExternalClient(cniRequest);
+                BaseModel stopRequest = DataMigrationErrorsUtility.GenerateStopResponeToCdm();
+                MessageRouter.SendMessageToExternalClient(stopRequest);
                 Logger.Debug($"Successfully send stop migration to CDM when migration is Failed");
             }
         }
@@ -345,9 +345,9 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 // overwriting earlier files.
                 string fileName = $"Survey_{viewSummaryInfoDetails.ServiceTag}_{DateTime.Now.ToString(DataMigrationConstants.FileTimeStampForClickFeed, CultureInfo.InvariantCulture)}.json";
 
-                var createRequestResponse = CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                var installDetails = CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
-                var filePath = createRequestResponse.ProgramDataDir;
+                var filePath = installDetails.ProgramDataDir;
                 string destinationDirectory = System.IO.Path.Combine(filePath, "logs",
                                                                         "Survey");
 

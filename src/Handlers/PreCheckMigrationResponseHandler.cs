@@ -155,7 +155,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
             var precheckCDM = preCheckMigrationResponseCDM.PreCheckResultCDM;
             // The order of this list sets the priority numbers: OS 0, Network 1, up to Battery
             // 5. The counter advances even for categories that have no errors.
-            List<string> Errorlist = new()
+            List<string> errorCategories = new()
             {
                  ECdmErrorCategory.OS.ToString(),
                  ECdmErrorCategory.Network.ToString(),
@@ -165,21 +165,21 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                  ECdmErrorCategory.Battery.ToString()
             };
 
-            for (int i = 0; i < Errorlist.Count; i++)
+            for (int i = 0; i < errorCategories.Count; i++)
             {
-                bool apccheckErrors = DataMigrationUtilities.CheckErrors<PreCheckResult>(precheckCDM, $"{Errorlist[i]}", preCheckDetails, prechecklistPriority++);
-                if (!apccheckErrors)
+                bool isCategorySuccess = DataMigrationUtilities.CheckErrors<PreCheckResult>(precheckCDM, $"{errorCategories[i]}", preCheckDetails, prechecklistPriority++);
+                if (!isCategorySuccess)
                 {
                     // Applications are copied only when the Applications check reports errors.
                     // Precheck Applications must then be non-null.
-                    if (Errorlist[i] == ECdmErrorCategory.Applications.ToString())
+                    if (errorCategories[i] == ECdmErrorCategory.Applications.ToString())
                     {
                         preCheckDetails.ApplicationsList = precheckCDM.Applications.ApplicationsList;
                     }
                 }
-                if (apccheckErrors)
+                if (isCategorySuccess)
                 {
-                    if (Errorlist[i] == ECdmErrorCategory.Network.ToString())
+                    if (errorCategories[i] == ECdmErrorCategory.Network.ToString())
                     {
                         UpdateNetworkName(precheckCDM);
                     }
@@ -202,15 +202,15 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 });
             }
 
-            string isBlockeProcessListed = string.Empty;
-            // isBlockeProcessListed becomes "False" only when Wifi is absent from WarningList. An
+            string isWifiWarningListed = string.Empty;
+            // isWifiWarningListed becomes "False" only when Wifi is absent from WarningList. An
             // existing Wifi warning leaves it empty, and the Wi-Fi check is skipped.
             if (!DataMigrationInfo.WarningList.Contains(ECdmErrorCategory.Wifi))
             {
-                isBlockeProcessListed = DataMigrationInfo.WarningList.Contains(ECdmErrorCategory.Wifi).ToString();
+                isWifiWarningListed = DataMigrationInfo.WarningList.Contains(ECdmErrorCategory.Wifi).ToString();
             }
 
-            if (precheckCDM.Network != null && precheckCDM.Network.Success && !string.IsNullOrEmpty(isBlockeProcessListed))
+            if (precheckCDM.Network != null && precheckCDM.Network.Success && !string.IsNullOrEmpty(isWifiWarningListed))
             {
                 if (!string.IsNullOrEmpty(precheckCDM.Network.Wifi?.WifiName))
                 {

@@ -27,13 +27,13 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utilities
             // The property is read by reflection and used as dynamic, so it must exist on T and
             // expose Success and FailureCode. A missing property fails at run time, not at compile
             // time.
-            dynamic _type = objType.GetType().GetProperty(propertyName).GetValue(objType);
-            if (_type.Success)
+            dynamic _categoryStatus = objType.GetType().GetProperty(propertyName).GetValue(objType);
+            if (_categoryStatus.Success)
             {
                 return true;
             }
 
-            dynamic _failureCode = _type.FailureCode;
+            dynamic _failureCode = _categoryStatus.FailureCode;
 
             // Property names are matched exactly and with case. Any name not listed here records
             // nothing and still returns false.
