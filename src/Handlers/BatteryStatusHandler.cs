@@ -137,17 +137,17 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
 
         private static void SendBatteryStatusResponseToUI(IMessageRouterManager messageRouterManager)
         {
-            ErrorDetailsData batteryPercentageSucceeds = new ErrorDetailsData();
+            ErrorDetailsData batteryStatusData = new ErrorDetailsData();
             // A code of 0 is shown to the UI as an empty display code instead of "0".
             if (DataMigrationInfo.NetworkBatteryStatusDetails.FailureCode == 0)
             {
-                batteryPercentageSucceeds.DisplayErrorCode = string.Empty;
+                batteryStatusData.DisplayErrorCode = string.Empty;
             }
             else
             {
-                batteryPercentageSucceeds.DisplayErrorCode = DataMigrationInfo.NetworkBatteryStatusDetails.FailureCode.ToString();
+                batteryStatusData.DisplayErrorCode = DataMigrationInfo.NetworkBatteryStatusDetails.FailureCode.ToString();
             }
-            batteryPercentageSucceeds.Status = DataMigrationInfo.NetworkBatteryStatusDetails.IsBatteryStatusSuccess;
+            batteryStatusData.Status = DataMigrationInfo.NetworkBatteryStatusDetails.IsBatteryStatusSuccess;
 
             if (DataMigrationInfo.NetworkBatteryStatusDetails != null)
             {
@@ -155,15 +155,15 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 // source PC model.
                 if (DataMigrationInfo.NetworkBatteryStatusDetails.FailureCode == 2465)
                 {
-                    batteryPercentageSucceeds.ErrorCategory = ECdmErrorCategory.NotFullyCharged.ToString();
+                    batteryStatusData.ErrorCategory = ECdmErrorCategory.NotFullyCharged.ToString();
                 }
                 if (DataMigrationInfo.NetworkBatteryStatusDetails.FailureCode == 2461)
                 {
-                    batteryPercentageSucceeds.ErrorCategory = ECdmErrorCategory.BatteryDrainOut.ToString();
-                    batteryPercentageSucceeds.SourcePCModel = DataMigrationInfo.SourcePCModel;
+                    batteryStatusData.ErrorCategory = ECdmErrorCategory.BatteryDrainOut.ToString();
+                    batteryStatusData.SourcePCModel = DataMigrationInfo.SourcePCModel;
                 }
                 //DM error recoverable set to true
-                batteryPercentageSucceeds.Recoverable = true;
+                batteryStatusData.Recoverable = true;
                 // Each UI response gets a fresh request ID, so it is not tied to an earlier UI
                 // request.
                 string requestId = Guid.NewGuid().ToString();
@@ -178,7 +178,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Handlers
                 // for the battery step.
                 response.Progress = 100;
                 response.RequestDetails = new List<RequestDetails>() { requestDetails };
-                response.ResponseData = batteryPercentageSucceeds;
+                response.ResponseData = batteryStatusData;
                 messageRouterManager.SendMessageToInternalClient(response);
             }
         }

@@ -66,7 +66,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utilities
                 var hideWarrantyAlert = await CentralDataStore.GetAppSettingsValueAsync(EAppSetting.WarrantyDetailsHidden);
                 CdmSubcription cdmDetails = await Warranty.GetCDMSubscriptionDetailsAsync();
 
-                // Try to add logged in User name instead of SYSTEM and pass to CDM..step #35487950
+                // Try to add logged in User name instead of SYSTEM and pass to CDM.
                 var wmiInfo = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
                 var loggedInUser = wmiInfo.Get().Cast<ManagementBaseObject>().First();
                 string userDetails = (string)loggedInUser["UserName"];
