@@ -143,7 +143,7 @@ namespace Torritix.DordeTor.Client.Plugin.DataMigration.Utilities
                 // CompatibleClientStatus and WarrantyApiStatus leave ErrorCategory and
                 // DisplayErrorCode unchanged but still set ErrorType. Categories not listed here
                 // are treated the same way.
-                switch (Enum.Parse(typeof(ECdmErrorCategory), _result.ErrorCategory.ToString(), true))
+                switch (_result.ErrorCategory)
                 {
                     case ECdmErrorCategory.CompatibleClientStatus:
                     case ECdmErrorCategory.WarrantyApiStatus:
