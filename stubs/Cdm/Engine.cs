@@ -124,7 +124,7 @@ namespace TorritixDataManager
                     await ReplyAsync(request, "VerificationCodeRequest", new() { [ECdmRequestMessage.VerificationCodeLength.ToString()] = PairingCodeLength, [ECdmRequestMessage.ValidationRegEx.ToString()] = $"^[0-9]{{{PairingCodeLength}}}$" });
                     break;
                 case ("Pairing", "VerificationCodeResponse"):
-                    await connection.SendAsync(Message(header.MessageID, header.Command, EMessageType.Acknowledgement, false, new()));
+                    await SendAsync(header.MessageID, header.Command, EMessageType.Acknowledgement, new());
                     await ReplyAsync(request, "Confirmation", Confirmation(header.Message[ECdmRequestMessage.VerificationCode.ToString()]?.ToString()));
                     break;
                 case ("Compatibility", "Migration"):
@@ -157,7 +157,7 @@ namespace TorritixDataManager
                 case ("Migration", "Cancel"):
                     migrationCancel.Cancel();
                     migrationRunning = false;
-                    await connection.SendAsync(Message(header.MessageID, header.Command, EMessageType.Acknowledgement, false, new()));
+                    await SendAsync(header.MessageID, header.Command, EMessageType.Acknowledgement, new());
                     break;
                 case ("CDMJobStatus", "Get"):
                     await SendAsync("CDMJobStatus", "Get", EMessageType.NotificationMessage, new() { [ECdmRequestMessage.JobStatus.ToString()] = migrationRunning ? "running" : "notrunning" });
