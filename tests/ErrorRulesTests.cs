@@ -8,17 +8,8 @@ namespace DataMigration.Tests
 {
     public class ErrorRulesTests
     {
-        private static BaseModel WithErrorCode(int code) => new()
-        {
-            MetaData = new MetaData(),
-            MessageHeader = new MessageHeader
-            {
-                MessageID = "Migration",
-                Command = "Status",
-                Status = true,
-                Message = new Dictionary<string, object> { ["CdmErrorCode"] = code.ToString(), ["CdmErrorDesc"] = "described" }
-            }
-        };
+        private static BaseModel WithErrorCode(int code) =>
+            RulesTests.Notification("Migration", new Dictionary<string, object> { ["CdmErrorCode"] = code.ToString(), ["CdmErrorDesc"] = "described" });
 
         [Theory]
         [InlineData(EMigrationFailureCodes.BLOCK_TIMEOUT, "Error", false)]

@@ -102,7 +102,7 @@ namespace DataMigration.Tests
             Assert.Equal(("anna", "anna.b"), (response.OldPCProfile, response.NewPCProfile));
         }
 
-        private static BaseModel Notification(string messageId, Dictionary<string, object> message) => new()
+        internal static BaseModel Notification(string messageId, Dictionary<string, object> message) => new()
         {
             MetaData = new MetaData { MessageType = EMessageType.NotificationMessage },
             MessageHeader = new MessageHeader { MessageID = messageId, Command = "Status", Status = true, Message = message }
